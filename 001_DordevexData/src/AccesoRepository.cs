@@ -118,3 +118,11 @@ public sealed class AccesoRepository
         return cmd.ExecuteNonQuery() == 1;
     }
 }
+
+public sealed class AccesoCorregible
+{
+    public long Id { get; set; }
+    public DateTime Fecha { get; set; }
+    public ResultadoAcceso Resultado { get; set; }
+    public string Socio { get; set; } = "";
+}

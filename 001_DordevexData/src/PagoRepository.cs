@@ -298,3 +298,27 @@ ORDER BY p.fecha DESC;
         };
     }
 }
+
+public sealed class PagoCorregible
+{
+    public long Id { get; set; }
+    public DateTime Fecha { get; set; }
+    public string Concepto { get; set; } = "";
+    public MetodoPago Metodo { get; set; }
+    public decimal Monto { get; set; }
+    public bool EsMembresia { get; set; }
+    public string Quien { get; set; } = "";
+    public bool EsVenta { get; set; }
+}
+
+/// <summary>Qué hizo <see cref="PagoRepository.Anular"/>; Detalle es el mensaje para el usuario.</summary>
+public sealed class ResultadoAnulacion
+{
+    public bool Ok { get; set; }
+    public string Detalle { get; set; } = "";
+    public decimal MontoQuitado { get; set; }
+    public bool StockDevuelto { get; set; }
+    public bool VigenciaRevertida { get; set; }
+    public DateTime? NuevaVigencia { get; set; }
+    public bool RevisarCongelacion { get; set; }
+}

@@ -302,3 +302,69 @@ ORDER BY t.ff ASC;";
         return Convert.ToDecimal(cmd.ExecuteScalar() ?? 0d);
     }
 }
+
+/// <summary>Corte de caja de un rango de días.</summary>
+public sealed class Corte
+{
+    public DateTime Desde { get; set; }
+    public DateTime Hasta { get; set; }
+    public decimal Ingresos { get; set; }
+    public decimal Efectivo { get; set; }
+    public decimal Tarjeta { get; set; }
+    public decimal Transferencia { get; set; }
+    public decimal Gastos { get; set; }
+    public int NumPagos { get; set; }
+    public int NumAccesos { get; set; }
+    public decimal Neto => Ingresos - Gastos;
+}
+
+public sealed class SocioRiesgo
+{
+    public long SocioId { get; set; }
+    public string Nombre { get; set; } = "";
+    public DateTime? UltimaVisita { get; set; }
+    /// <summary>-1 cuando nunca ha venido.</summary>
+    public int DiasSinVenir { get; set; }
+}
+
+public sealed class SocioPorCobrar
+{
+    public long SocioId { get; set; }
+    public string Nombre { get; set; } = "";
+    public string Telefono { get; set; } = "";
+    public DateTime FechaFin { get; set; }
+    public string Plan { get; set; } = "";
+    public int DiasVencido { get; set; }
+}
+
+public sealed class ProductoVendido
+{
+    public long ProductoId { get; set; }
+    public string Nombre { get; set; } = "";
+    public int Cantidad { get; set; }
+    public decimal Importe { get; set; }
+}
+
+public sealed class PagoDetalle
+{
+    public DateTime Fecha { get; set; }
+    public string Concepto { get; set; } = "";
+    public MetodoPago Metodo { get; set; }
+    public decimal Monto { get; set; }
+    public string Quien { get; set; } = "";
+}
+
+public sealed class AccesoDetalle
+{
+    public DateTime Fecha { get; set; }
+    public string Socio { get; set; } = "";
+}
+
+public sealed class SocioActivoDetalle
+{
+    public long SocioId { get; set; }
+    public string Nombre { get; set; } = "";
+    public DateTime FechaFin { get; set; }
+    public string Plan { get; set; } = "";
+    public int DiasRestantes { get; set; }
+}

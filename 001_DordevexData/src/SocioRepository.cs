@@ -160,8 +160,8 @@ LIMIT 1;";
 JOIN socios s ON s.id = c.socio_id
 WHERE c.tipo IN ($rfid, $cod) AND c.dato = $d AND c.activo = 1
 LIMIT 1;";
-        cmd.Parameters.AddWithValue("$rfid", (int)TipoCredencial.TarjetaRfid);
-        cmd.Parameters.AddWithValue("$cod",  (int)TipoCredencial.CodigoAlfanumerico);
+        cmd.Parameters.AddWithValue("$rfid", (int)TipoCredencial.Rfid);
+        cmd.Parameters.AddWithValue("$cod",  (int)TipoCredencial.Codigo);
         cmd.Parameters.AddWithValue("$d",    dato);
         using var r = cmd.ExecuteReader();
         return r.Read() ? Map(r) : null;
@@ -308,7 +308,7 @@ WHERE id=$id;";
             // card row per member once this method has run.
             del.CommandText = "DELETE FROM credenciales WHERE socio_id = $s AND tipo = $t;";
             del.Parameters.AddWithValue("$s", socioId);
-            del.Parameters.AddWithValue("$t", (int)TipoCredencial.TarjetaRfid);
+            del.Parameters.AddWithValue("$t", (int)TipoCredencial.Rfid);
             del.ExecuteNonQuery();
         }
         using (var ins = c.CreateCommand())
@@ -316,7 +316,7 @@ WHERE id=$id;";
             ins.CommandText = @"INSERT INTO credenciales (socio_id, tipo, dato, etiqueta, activo, created_at)
 VALUES ($s, $t, $d, 'Tarjeta', 1, $c);";
             ins.Parameters.AddWithValue("$s", socioId);
-            ins.Parameters.AddWithValue("$t", (int)TipoCredencial.TarjetaRfid);
+            ins.Parameters.AddWithValue("$t", (int)TipoCredencial.Rfid);
             ins.Parameters.AddWithValue("$d", uid);
             ins.Parameters.AddWithValue("$c", DateTime.Now.ToString("o"));
             ins.ExecuteNonQuery();
@@ -332,7 +332,7 @@ VALUES ($s, $t, $d, 'Tarjeta', 1, $c);";
         // wins; it is null when the member has no active card.
         cmd.CommandText = @"SELECT dato FROM credenciales WHERE socio_id = $s AND tipo = $t AND activo = 1 ORDER BY id DESC LIMIT 1;";
         cmd.Parameters.AddWithValue("$s", socioId);
-        cmd.Parameters.AddWithValue("$t", (int)TipoCredencial.TarjetaRfid);
+        cmd.Parameters.AddWithValue("$t", (int)TipoCredencial.Rfid);
         return cmd.ExecuteScalar() as string;
     }
 
@@ -342,7 +342,7 @@ VALUES ($s, $t, $d, 'Tarjeta', 1, $c);";
         using var cmd = c.CreateCommand();
         cmd.CommandText = @"SELECT dato FROM credenciales WHERE socio_id = $s AND tipo = $t AND activo = 1 ORDER BY id DESC LIMIT 1;";
         cmd.Parameters.AddWithValue("$s", socioId);
-        cmd.Parameters.AddWithValue("$t", (int)TipoCredencial.CodigoAlfanumerico);
+        cmd.Parameters.AddWithValue("$t", (int)TipoCredencial.Codigo);
         return cmd.ExecuteScalar() as string;
     }
 
@@ -356,7 +356,7 @@ VALUES ($s, $t, $d, 'Tarjeta', 1, $c);";
             // so a member is left with exactly one code.
             del.CommandText = "DELETE FROM credenciales WHERE socio_id = $s AND tipo = $t;";
             del.Parameters.AddWithValue("$s", socioId);
-            del.Parameters.AddWithValue("$t", (int)TipoCredencial.CodigoAlfanumerico);
+            del.Parameters.AddWithValue("$t", (int)TipoCredencial.Codigo);
             del.ExecuteNonQuery();
         }
         using (var ins = c.CreateCommand())
@@ -364,7 +364,7 @@ VALUES ($s, $t, $d, 'Tarjeta', 1, $c);";
             ins.CommandText = @"INSERT INTO credenciales (socio_id, tipo, dato, etiqueta, activo, created_at)
 VALUES ($s, $t, $d, 'Código', 1, $c);";
             ins.Parameters.AddWithValue("$s", socioId);
-            ins.Parameters.AddWithValue("$t", (int)TipoCredencial.CodigoAlfanumerico);
+            ins.Parameters.AddWithValue("$t", (int)TipoCredencial.Codigo);
             ins.Parameters.AddWithValue("$d", codigo);
             ins.Parameters.AddWithValue("$c", DateTime.Now.ToString("o"));
             ins.ExecuteNonQuery();
