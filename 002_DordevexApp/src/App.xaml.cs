@@ -1,4 +1,5 @@
 using System.Windows;
+using Dordevex.Data;
 
 namespace Dordevex.App;
 
@@ -6,3 +7,42 @@ namespace Dordevex.App;
 /// Two credential templates, one in color and one black and white.
 /// </summary>
 public enum PlantillaCredencial { Color, BlancoNegro }
+
+/// <summary>
+/// Arranque: base de datos, tema, datos del negocio, licencia, inicio de sesión y ventana principal.
+/// </summary>
+public partial class App : Application
+{
+    /// <summary>Días de la licencia de prueba.</summary>
+    public const int DiasPrueba = 15;
+
+    public static Database Db { get; private set; } = null!;
+    public static Licencia Licencia { get; private set; } = null!;
+
+    public static void UseDb(Database db) => Db = db;
+    public static void UseLicense(Licencia licencia) => Licencia = licencia;
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        // Mientras hay diálogos de arranque, cerrar uno no debe terminar el programa.
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
+
+        UseDb(new Database());
+        Db.Initialize();
+        Tema.Cargar(Db);
+        Negocio.Cargar(Db);
+        UseLicense(Licencia.Crear(Db.DataDir, DiasPrueba));
+        if (Licencia.Vencida) new ActivacionWindow(true).ShowDialog();
+
+        if (new LoginWindow().ShowDialog() != true) { Shutdown(); return; }
+        if (new ConfigRepository(Db).Get("setup.admin_pendiente") == "1"
+            && new CambiarCredencialesWindow().ShowDialog() != true)
+        { Shutdown(); return; }
+
+        var main = new MainWindow();
+        MainWindow = main;
+        ShutdownMode = ShutdownMode.OnMainWindowClose;
+        main.Show();
+    }
+}
