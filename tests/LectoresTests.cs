@@ -34,4 +34,26 @@ public class LectoresTests
     [InlineData("+ ()", null)]
     public void Telefonos_ParaWhatsApp(string telefono, string? esperado) =>
         Assert.Equal(esperado, Telefonos.ParaWhatsApp(telefono));
+
+    [Fact]
+    public void Bitacora_RegistraSociosYCredencialesDesconocidas()
+    {
+        using var b = new BaseTemporal();
+        var accesos = new AccesoRepository(b.Db);
+        var socio = b.NuevoSocio();
+        accesos.Registrar(socio, TipoCredencial.Rfid, ResultadoAcceso.Permitido, "¡Bienvenido!");
+        accesos.Registrar(socio, TipoCredencial.Codigo, ResultadoAcceso.Vencida, "Sin membresía activa");
+        var desconocido = accesos.Registrar(null, null, ResultadoAcceso.Desconocido, "FFFF0000");
+
+        Assert.Equal(1, accesos.PermitidosHoy());
+        var historial = accesos.HistorialDe(socio);
+        Assert.Equal(2, historial.Count);
+        Assert.Contains(historial, a => a.TipoCredencial == TipoCredencial.Codigo && a.Resultado == ResultadoAcceso.Vencida);
+        var delDia = accesos.Corregibles(DateTime.Today, DateTime.Today);
+        Assert.Equal(3, delDia.Count);
+        Assert.Equal("—", delDia.Single(a => a.Id == desconocido).Socio);
+
+        Assert.True(accesos.Eliminar(desconocido));
+        Assert.False(accesos.Eliminar(desconocido));
+    }
 }

@@ -40,9 +40,25 @@ public partial class App : Application
             && new CambiarCredencialesWindow().ShowDialog() != true)
         { Shutdown(); return; }
 
+        IniciarLectores();
         var main = new MainWindow();
         MainWindow = main;
         ShutdownMode = ShutdownMode.OnMainWindowClose;
         main.Show();
+    }
+
+    /// <summary>Enciende los lectores que los ajustes lector.* dejaron activos.</summary>
+    private static void IniciarLectores()
+    {
+        var config = new ConfigRepository(Db);
+        if (config.Get("lector.teclado") == "1") LectorTeclado.Iniciar();
+        if (config.Get("lector.activo") == "1" && config.Get("lector.puerto") is { Length: > 0 } puerto)
+            LectorSerial.Iniciar(puerto, 115200);
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        LectorSerial.Detener();
+        base.OnExit(e);
     }
 }

@@ -26,13 +26,21 @@ public partial class MainWindow : Window
         ConstruirMenu();
         var primera = Secciones().FirstOrDefault();
         if (primera is not null) Abrir(primera);
+        Loaded += (_, _) => AbrirPantallaSocio();
     }
 
     /// <summary>Las pantallas que ve el usuario de la sesión, en el orden del menú.</summary>
     private IEnumerable<Seccion> Secciones()
     {
+        var dueno = AppSession.IsAdmin;
+        var config = new ConfigRepository(App.Db);
+        // Recepción ve el lector y las credenciales solo si el dueño lo permitió.
+        bool Permitido(string clave) => dueno || config.Get(clave) == "1";
+
+        yield return new("Acceso", () => new AccesoView());
         yield return new("Por cobrar", () => new PorCobrarView());
-        if (!AppSession.IsAdmin) yield break;
+        if (Permitido("perm.recepcion_lector")) yield return new("Lector", () => new LectorView());
+        if (!dueno) yield break;
         yield return new("Reportes", () => new DashboardView());
         yield return new("Planes", () => new PlanesView());
         yield return new("Productos", () => new ProductosView());
@@ -64,6 +72,26 @@ public partial class MainWindow : Window
         Title = $"{Negocio.Nombre} · {s.Titulo}";
         Contenido.Content = s.Crear();
         ConstruirMenu();
+    }
+
+    /// <summary>
+    /// La pantalla del socio muestra cada acceso evaluado: ocupa el segundo monitor si lo hay;
+    /// si no, se abre como ventana normal detrás de la principal.
+    /// </summary>
+    private void AbrirPantallaSocio()
+    {
+        var pantalla = new PantallaSocioWindow { Title = "Pantalla del socio", Width = 1280, Height = 800, ShowActivated = false };
+        pantalla.SetResourceReference(BackgroundProperty, "Bg");
+        if (SystemParameters.VirtualScreenWidth > SystemParameters.PrimaryScreenWidth)
+        {
+            pantalla.WindowStartupLocation = WindowStartupLocation.Manual;
+            pantalla.WindowStyle = WindowStyle.None;
+            pantalla.Left = SystemParameters.PrimaryScreenWidth;
+            pantalla.Top = 0;
+            pantalla.Loaded += (_, _) => pantalla.WindowState = WindowState.Maximized;
+        }
+        Closed += (_, _) => pantalla.Close();
+        pantalla.Show();
     }
 
     private void RefrescarMarca() => NegocioText.Text = Negocio.Nombre;
