@@ -13,7 +13,7 @@ public partial class MainWindow : Window
 {
     private sealed record Seccion(string Titulo, Func<UIElement> Crear);
 
-    private string? _actual;
+    private Seccion? _actual, _anterior;
 
     public MainWindow()
     {
@@ -23,7 +23,6 @@ public partial class MainWindow : Window
         Negocio.Cambiado += RefrescarMarca;
         Modulos.Cambiado += ConstruirMenu;
         Closed += (_, _) => { Negocio.Cambiado -= RefrescarMarca; Modulos.Cambiado -= ConstruirMenu; };
-        ConstruirMenu();
         var primera = Secciones().FirstOrDefault();
         if (primera is not null) Abrir(primera);
         Loaded += (_, _) => AbrirPantallaSocio();
@@ -38,15 +37,55 @@ public partial class MainWindow : Window
         bool Permitido(string clave) => dueno || config.Get(clave) == "1";
 
         yield return new("Acceso", () => new AccesoView());
-        yield return new("Por cobrar", () => new PorCobrarView());
+        yield return Cobros;
+        yield return new("Venta", CrearVenta);
+        yield return new("Nuevo socio", CrearNuevoSocio);
+        yield return new("Por cobrar", CrearPorCobrar);
         if (Permitido("perm.recepcion_lector")) yield return new("Lector", () => new LectorView());
         if (!dueno) yield break;
         yield return new("Reportes", () => new DashboardView());
         yield return new("Planes", () => new PlanesView());
-        yield return new("Productos", () => new ProductosView());
+        yield return Productos;
         yield return new("Correcciones", () => new CorreccionesView());
+        yield return new("Ticket", () => new TicketView());
         yield return new("Respaldo", () => new RespaldoView());
         yield return new("Negocio", () => new NegocioView());
+    }
+
+    private Seccion Cobros => new("Cobros", () => CrearCobros());
+    private Seccion Productos => new("Productos", () => new ProductosView());
+
+    private CobrosView CrearCobros()
+    {
+        var v = new CobrosView();
+        v.Cerrar += (_, _) => Volver();
+        return v;
+    }
+
+    private UIElement CrearVenta()
+    {
+        var v = new VentaView();
+        v.AbrirProductos += (_, _) => Abrir(Productos);
+        return v;
+    }
+
+    private UIElement CrearNuevoSocio()
+    {
+        var v = new NuevoSocioView();
+        v.Cerrar += (_, _) => Volver();
+        return v;
+    }
+
+    private UIElement CrearPorCobrar()
+    {
+        var v = new PorCobrarView();
+        v.Cobrar += (_, socioId) =>
+        {
+            var cobros = CrearCobros();
+            Mostrar(Cobros, cobros);
+            cobros.Preseleccionar(socioId);
+        };
+        return v;
     }
 
     /// <summary>Rehace los botones del menú (al abrir una pantalla y cuando cambia un módulo).</summary>
@@ -58,7 +97,7 @@ public partial class MainWindow : Window
             var b = new Button
             {
                 Content = s.Titulo, Style = (Style)FindResource("FilaClicable"),
-                Foreground = (System.Windows.Media.Brush)FindResource(s.Titulo == _actual ? "Accent" : "Text"),
+                Foreground = (System.Windows.Media.Brush)FindResource(s.Titulo == _actual?.Titulo ? "Accent" : "Text"),
                 FontSize = 15, Margin = new Thickness(0, 0, 0, 2),
             };
             b.Click += (_, _) => Abrir(s);
@@ -66,12 +105,22 @@ public partial class MainWindow : Window
         }
     }
 
-    private void Abrir(Seccion s)
+    private void Abrir(Seccion s) => Mostrar(s, s.Crear());
+
+    private void Mostrar(Seccion s, UIElement vista)
     {
-        _actual = s.Titulo;
+        if (s.Titulo != _actual?.Titulo) _anterior = _actual;
+        _actual = s;
         Title = $"{Negocio.Nombre} · {s.Titulo}";
-        Contenido.Content = s.Crear();
+        Contenido.Content = vista;
         ConstruirMenu();
+    }
+
+    /// <summary>Regresa a la pantalla anterior (al cerrar cobros o el alta de socio).</summary>
+    private void Volver()
+    {
+        if (_anterior is not null && _anterior.Titulo != _actual?.Titulo) Abrir(_anterior);
+        else Abrir(Secciones().First());
     }
 
     /// <summary>

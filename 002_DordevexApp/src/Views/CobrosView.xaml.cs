@@ -125,11 +125,11 @@ namespace Dordevex.App.Views
             else (color, txt) =
                 ev.Resultado switch
                 {
-                    ResultadoAcceso.Activa =>
+                    ResultadoAcceso.Permitido =>
                         (COk, $"AL CORRIENTE  ·  vence {ev.Membresia!.FechaFin:dd/MM/yyyy}  ({ev.DiasRestantes} día(s))"),
                     ResultadoAcceso.Vencida =>
                         (CDanger, ev.Membresia == null ? "SIN MEMBRESÍA ACTIVA" : $"VENCIDA  ·  {ev.Mensaje}"),
-                    ResultadoAcceso.Adelantada =>
+                    ResultadoAcceso.FueraDeHorario =>
                         (CWarn, ev.Mensaje),
                     ResultadoAcceso.Inactivo =>
                         (CDanger, "SOCIO DADO DE BAJA"),
@@ -176,9 +176,9 @@ namespace Dordevex.App.Views
                 LimpiarSeleccion();
                 Exito($"✔  Cargo de {monto:C0} ({plan.Nombre}) registrado a {socioNombre}. No suma días de acceso.");
                 ImprimirTicket(new TicketPrinter.DatosTicket(
-                    Folio: pagoG.ToString(), Ahora: DateTime.Now, Socio: socioNombre,
+                    Folio: pagoG.ToString(), Fecha: DateTime.Now, Socio: socioNombre,
                     Concepto: plan.Nombre, Monto: monto, Metodo: metodo.ToString(),
-                    Vigencia: null));
+                    VigenciaHasta: null));
             }
             else
             {
@@ -192,9 +192,9 @@ namespace Dordevex.App.Views
                 LimpiarSeleccion();
                 Exito($"✔  Pago de {monto:C0} de {socioNombre} registrado.  Vigencia hasta {hasta:dd/MM/yyyy}.");
                 ImprimirTicket(new TicketPrinter.DatosTicket(
-                    Folio: pagoId.ToString(), Ahora: DateTime.Now, Socio: socioNombre,
+                    Folio: pagoId.ToString(), Fecha: DateTime.Now, Socio: socioNombre,
                     Concepto: concepto, Monto: monto, Metodo: metodo.ToString(),
-                    Vigencia: hasta));
+                    VigenciaHasta: hasta));
             }
         }
 
@@ -217,9 +217,9 @@ namespace Dordevex.App.Views
             LimpiarSeleccion();
             Exito($"✔  Cobro de {monto:C0} registrado ({plan.Nombre}, sin socio).");
             ImprimirTicket(new TicketPrinter.DatosTicket(
-                Folio: pagoId.ToString(), Ahora: DateTime.Now, Socio: null,
+                Folio: pagoId.ToString(), Fecha: DateTime.Now, Socio: null,
                 Concepto: concepto, Monto: monto, Metodo: metodo.ToString(),
-                Vigencia: null));
+                VigenciaHasta: null));
         }
 
         /// <summary>

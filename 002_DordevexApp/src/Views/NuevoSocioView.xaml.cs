@@ -110,7 +110,7 @@ public partial class NuevoSocioView : UserControl
         };
         var creds = new List<Credencial>();
         if (!string.IsNullOrWhiteSpace(CredDatoBox.Text))
-            creds.Add(new Credencial { Tipo = TipoCredencial.Uid, Dato = CredDatoBox.Text.Trim(), Etiqueta = "Alta" });
+            creds.Add(new Credencial { Tipo = TipoCredencial.Rfid, Dato = CredDatoBox.Text.Trim(), Etiqueta = "Alta" });
 
         // The member is inserted first because its id names the photo file and links the
         // membership and payment.
