@@ -58,3 +58,42 @@ public class SociosTests
         Assert.Single(repo.Buscar("con"));
     }
 }
+
+public class ImportadorSociosTests
+{
+    [Fact]
+    public void Importar_ErroresPorFilaRepetidosYMembresias()
+    {
+        using var b = new BaseTemporal();
+        var repo = new SocioRepository(b.Db);
+        b.NuevoSocio("Ana");   // Ana Pérez ya existe
+        var planes = new PlanRepository(b.Db).ActivosMembresias();
+        var vencida = DateTime.Today.AddDays(-3).ToString("dd/MM/yyyy");
+        var res = ImportadorSocios.Importar(repo, planes, b.AdminId, new List<FilaSocioExcel>
+        {
+            new() { NumeroFila = 5, Nombre = "ana", Apellidos = "pérez" },
+            new() { NumeroFila = 6 },
+            new() { NumeroFila = 7, Nombre = "Beto", Correo = "beto@" },
+            new() { NumeroFila = 8, Nombre = "Caro", Plan = "Anual" },
+            new() { NumeroFila = 9, Nombre = "Dani", Plan = "Semana", Vence = "31/02/2026" },
+            new() { NumeroFila = 10, Apellidos = "Sin Nombre" },
+            new() { NumeroFila = 11, Nombre = "Eva", Apellidos = "Luna Sol", Plan = "semana", Vence = vencida },
+            new() { NumeroFila = 12, Nombre = "Fer", Plan = "Semana" },
+            new() { NumeroFila = 13, Nombre = "Gil", Telefono = "4460000000" },
+            new() { NumeroFila = 14, Nombre = "Gil" },
+        });
+
+        Assert.Equal(3, res.Nuevos);
+        Assert.Equal(2, res.Saltados);
+        Assert.Equal(new[] { 7, 8, 9, 10 }, res.Errores.Select(e => int.Parse(e.Split(':')[0]["Fila ".Length..])));
+        Assert.Equal("3 nuevo(s), 2 ya existía(n), 4 fila(s) con error", res.Resumen);
+
+        var memb = new MembresiaRepository(b.Db);
+        var eva = repo.Buscar("Eva").Single();
+        Assert.Equal("Sol", eva.ApellidoMaterno);
+        Assert.Equal(ResultadoAcceso.Vencida, memb.Evaluar(eva.Id).Resultado);
+        Assert.Equal(DateTime.Today.AddDays(-3), memb.VigenteDe(eva.Id)!.FechaFin);
+        Assert.Equal(DateTime.Today.AddDays(7), memb.VigenteDe(repo.Buscar("Fer").Single().Id)!.FechaFin);
+        Assert.Null(memb.VigenteDe(repo.Buscar("Gil").Single().Id));
+    }
+}

@@ -160,7 +160,7 @@ internal static class ExcelProductos
 
     /// <summary>Texto de una celda: números en cultura invariante, booleanos como "1"/"0" y el resto
     /// como texto recortado.</summary>
-    private static string Texto(IXLCell celda)
+    internal static string Texto(IXLCell celda)
     {
         var v = celda.Value;
         if (v.IsBlank) return "";

@@ -39,6 +39,7 @@ public partial class MainWindow : Window
         yield return new("Acceso", () => new AccesoView());
         yield return Cobros;
         yield return new("Venta", CrearVenta);
+        yield return new("Socios", CrearSocios);
         yield return new("Nuevo socio", CrearNuevoSocio);
         yield return new("Por cobrar", CrearPorCobrar);
         if (Permitido("perm.recepcion_lector")) yield return new("Lector", () => new LectorView());
@@ -76,16 +77,27 @@ public partial class MainWindow : Window
         return v;
     }
 
+    private UIElement CrearSocios()
+    {
+        var v = new SociosView();
+        v.Cobrar += (_, socioId) => CobrarA(socioId);
+        v.Nuevo += (_, _) => Abrir(new("Nuevo socio", CrearNuevoSocio));
+        return v;
+    }
+
     private UIElement CrearPorCobrar()
     {
         var v = new PorCobrarView();
-        v.Cobrar += (_, socioId) =>
-        {
-            var cobros = CrearCobros();
-            Mostrar(Cobros, cobros);
-            cobros.Preseleccionar(socioId);
-        };
+        v.Cobrar += (_, socioId) => CobrarA(socioId);
         return v;
+    }
+
+    /// <summary>Abre cobros con el socio ya elegido.</summary>
+    private void CobrarA(long socioId)
+    {
+        var cobros = CrearCobros();
+        Mostrar(Cobros, cobros);
+        cobros.Preseleccionar(socioId);
     }
 
     /// <summary>Rehace los botones del menú (al abrir una pantalla y cuando cambia un módulo).</summary>
