@@ -43,6 +43,7 @@ public partial class MainWindow : Window
         yield return new("Nuevo socio", CrearNuevoSocio);
         yield return new("Por cobrar", CrearPorCobrar);
         if (Permitido("perm.recepcion_lector")) yield return new("Lector", () => new LectorView());
+        if (Permitido("perm.recepcion_credenciales")) yield return new("Credenciales", () => new CredencialesView());
         if (!dueno) yield break;
         yield return new("Reportes", () => new DashboardView());
         yield return new("Planes", () => new PlanesView());

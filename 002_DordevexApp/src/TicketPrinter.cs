@@ -185,7 +185,7 @@ public sealed class TicketPrinter
 
     /// <summary>Logo del negocio (Negocio.LogoPath) como Bitmap SIN lock del archivo;
     /// null si no hay o falla. El logo es opcional y va arriba del nombre del negocio.</summary>
-    private static Bitmap? CargarLogo()
+    internal static Bitmap? CargarLogo()
     {
         var path = Negocio.LogoPath;
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path)) return null;

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using Dordevex.App.Controls;
 using Dordevex.Data;
 
 namespace Dordevex.App.Views;
@@ -135,7 +134,7 @@ public partial class CredencialesView : UserControl
                 ? CredencialPrinter.Muestra()
                 : new CredencialPrinter.DatosCredencial(primero.Nombre, primero.Codigo ?? "SIN-CODIGO", primero.FotoPath);
 
-            var ruta = new CredencialPrinter().GuardarMuestraPng(datos, Plantilla, DobleCara);
+            var ruta = new CredencialPrinter().GuardarMuestraPng(datos, Plantilla, anverso: true);
             var img = new System.Windows.Media.Imaging.BitmapImage();
             img.BeginInit();
             // OnLoad reads the whole file into memory and releases it, so the next preview can
