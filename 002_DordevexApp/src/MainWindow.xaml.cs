@@ -52,6 +52,8 @@ public partial class MainWindow : Window
         yield return new("Ticket", () => new TicketView());
         yield return new("Respaldo", () => new RespaldoView());
         yield return new("Negocio", () => new NegocioView());
+        yield return new("Usuarios", () => new UsuariosView());
+        yield return new("Apariencia", () => new AparienciaView());
     }
 
     private Seccion Cobros => new("Cobros", () => CrearCobros());
