@@ -44,7 +44,11 @@ public partial class MainWindow : Window
         yield return new("Por cobrar", CrearPorCobrar);
         if (Permitido("perm.recepcion_lector")) yield return new("Lector", () => new LectorView());
         if (Permitido("perm.recepcion_credenciales")) yield return new("Credenciales", () => new CredencialesView());
+        // El checador y la asistencia solo existen con el módulo de horarios encendido.
+        var horarios = Modulos.HorariosActivo(App.Db);
+        if (horarios) yield return new("Checador", () => new ChecadorView());
         if (!dueno) yield break;
+        if (horarios) yield return new("Asistencia", () => new AsistenciaView());
         yield return new("Reportes", () => new DashboardView());
         yield return new("Planes", () => new PlanesView());
         yield return Productos;

@@ -205,9 +205,9 @@ namespace Dordevex.App.Views
         {
             ResultadoChecada r = new ChecadaRepository(App.Db).Registrar(
                 empleadoId,
-                OrigenChecada.Checador,
-                revisorId: null,
-                rebote: Modulos.ReboteSegundos(App.Db),
+                OrigenChecada.Pin,
+                createdBy: null,
+                reboteSegundos: Modulos.ReboteSegundos(App.Db),
                 maxTurnoHoras: Modulos.MaxTurnoHoras(App.Db));
             MostrarConfirm(r);
         }
