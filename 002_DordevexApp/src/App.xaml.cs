@@ -28,6 +28,16 @@ public partial class App : Application
         // Mientras hay diálogos de arranque, cerrar uno no debe terminar el programa.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
+        // --smoke: prueba de humo de la capa de servicio (reporte en %TEMP%\dordevex_smoke.txt).
+        // --shot <archivo.png> [vista] [extra]: captura de una pantalla, con su propia base y licencia.
+        if (e.Args.Length > 0 && e.Args[0] == "--smoke") { SmokeTest.Run(); Shutdown(); return; }
+        if (e.Args.Length > 1 && e.Args[0] == "--shot")
+        {
+            ScreenshotTool.Run(e.Args[1], e.Args.ElementAtOrDefault(2) ?? "bienvenida", e.Args.ElementAtOrDefault(3) ?? "");
+            Shutdown();
+            return;
+        }
+
         UseDb(new Database());
         Db.Initialize();
         Tema.Cargar(Db);

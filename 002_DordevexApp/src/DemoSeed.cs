@@ -30,7 +30,7 @@ internal static class DemoSeed
             if (repo.GetById(id) is not null) return id;          // ya existe → reusar.
         }
         id = repo.Add(new Socio { Nombre = nombre, ApellidoPaterno = apPaterno, Telefono = "4640000000", CreatedBy = 1 },
-            new[] { new Credencial { Tipo = TipoCredencial.Barras, Dato = "demo-" + clave, Etiqueta = "Índice der." } });
+            new[] { new Credencial { Tipo = TipoCredencial.Huella, Dato = "demo-" + clave, Etiqueta = "Índice der." } });
         // The membership spans 30 days ending at fin: for demo.venc, fin is 4 days ago, so it
         // started 34 days ago while still marked Activa.
         new MembresiaRepository(db).CrearConFechas(id, planId, fin.AddDays(-30), fin, EstadoMembresia.Activa, 1);

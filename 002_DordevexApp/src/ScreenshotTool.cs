@@ -198,7 +198,7 @@ internal static class ScreenshotTool
                 // This guard keeps repeated runs against the persistent database from adding a
                 // second RECEPCION user.
                 if (!new UsuarioRepository(App.Db!).ExisteNombre("RECEPCION"))
-                    new UsuarioRepository(App.Db!).Add("RECEPCION", "1234", RolUsuario.Recepcion);
+                    new UsuarioRepository(App.Db!).Add("RECEPCION", "1234", RolUsuario.Trabajador);
                 Render(new UsuariosView(), 940, 620, ruta);
                 return;
             case "planes":
@@ -206,13 +206,13 @@ internal static class ScreenshotTool
                 var planesRepoS = new PlanRepository(App.Db!);
                 // Each sample plan is added only if no plan of that kind exists yet, so repeated
                 // runs don't duplicate them.
-                if (!planesRepoS.Todos().Any(p => p.Acceso == TipoAcceso.Programado))
-                    planesRepoS.Add(new Plan { Nombre = "Natación matutina", DiasVigencia = 30, Precio = 650, Acceso = TipoAcceso.Programado, Dias = 31, HoraInicio = "06:00", HoraFin = "08:00" });
-                if (!planesRepoS.Todos().Any(p => p.Vigencia == TipoVigencia.ExpiraMes))
-                    planesRepoS.Add(new Plan { Nombre = "Plan mensual", Vigencia = TipoVigencia.ExpiraMes, MesesVigencia = 1, Precio = 500 });
+                if (!planesRepoS.Todos().Any(p => p.Acceso == TipoAcceso.Horario))
+                    planesRepoS.Add(new Plan { Nombre = "Natación matutina", DiasVigencia = 30, Precio = 650, Acceso = TipoAcceso.Horario, Dias = 31, HoraInicio = "06:00", HoraFin = "08:00" });
+                if (!planesRepoS.Todos().Any(p => p.Vigencia == TipoVigencia.Meses))
+                    planesRepoS.Add(new Plan { Nombre = "Plan mensual", Vigencia = TipoVigencia.Meses, MesesVigencia = 1, Precio = 500 });
                 // Un plan de Inscripción de ejemplo.
-                if (!planesRepoS.Todos().Any(p => p.Vigencia == TipoVigencia.Inscripcion))
-                    planesRepoS.Add(new Plan { Nombre = "Inscripción", Vigencia = TipoVigencia.Inscripcion, Precio = 200 });
+                if (!planesRepoS.Todos().Any(p => p.Vigencia == TipoVigencia.Cargo))
+                    planesRepoS.Add(new Plan { Nombre = "Inscripción", Vigencia = TipoVigencia.Cargo, Precio = 200 });
                 var planesVista = new PlanesView();
                 // The "extra" argument picks which kind of plan is pre-selected in the form. Any
                 // other value selects the scheduled plan.
@@ -231,7 +231,7 @@ internal static class ScreenshotTool
                 var planPC = new PlanRepository(App.Db!).Activos().First();
                 // A 30-day span that started 27 days ago ends 3 days from today, which puts the
                 // membership in the "por cobrar" window.
-                new MembresiaRepository(App.Db!).CrearConFechas(lucia, planPC.Id, DateTime.Today.AddDays(-27), DateTime.Today.AddDays(3));   // por vencer en 3 días
+                new MembresiaRepository(App.Db!).CrearConFechas(lucia, planPC.Id, DateTime.Today.AddDays(-27), DateTime.Today.AddDays(3), EstadoMembresia.Activa, 1);   // por vencer en 3 días
                 Render(new PorCobrarView(), 1040, 560, ruta);
                 return;
             case "correcciones":
@@ -252,8 +252,8 @@ internal static class ScreenshotTool
                 new VentaRepository(App.Db!).Registrar(new[] { new VentaItem { ProductoId = prodAgua, Nombre = "Agua", PrecioUnit = 20, Cantidad = 2 } }, MetodoPago.Efectivo, 1);
                 // dos accesos del socio de la renovación
                 var accRepo = new AccesoRepository(App.Db!);
-                accRepo.Registrar(idSoc, TipoCredencial.Socio, ResultadoAcceso.Permitido);
-                accRepo.Registrar(idSoc, TipoCredencial.Socio, ResultadoAcceso.Permitido);
+                accRepo.Registrar(idSoc, TipoCredencial.Rfid, ResultadoAcceso.Permitido);
+                accRepo.Registrar(idSoc, TipoCredencial.Rfid, ResultadoAcceso.Permitido);
                 Render(new CorreccionesView(), 1240, 720, ruta);         // más alto: quepa la tabla completa
                 return;
             case "apariencia":
@@ -396,12 +396,12 @@ internal static class ScreenshotTool
         }
         // Una adentro (checada de entrada hace 2 h), una con entrada y salida ya hechas.
         var emps = repo.Listar(true);
-        chec.AgregarManual(emps[0].Id, TipoChecada.Entrada, DateTime.Now.AddHours(-2), adminId);
-        chec.AgregarManual(emps[1].Id, TipoChecada.Entrada, DateTime.Now.AddHours(-6), adminId);
-        chec.AgregarManual(emps[1].Id, TipoChecada.Salida, DateTime.Now.AddHours(-2), adminId);
+        chec.AgregarManual(emps[0].Id, TipoChecada.Entrada, DateTime.Now.AddHours(-2), adminId, null);
+        chec.AgregarManual(emps[1].Id, TipoChecada.Entrada, DateTime.Now.AddHours(-6), adminId, null);
+        chec.AgregarManual(emps[1].Id, TipoChecada.Salida, DateTime.Now.AddHours(-2), adminId, null);
         // Otra con entrada hace 8 h y salida hace 1 h.
-        chec.AgregarManual(emps[2].Id, TipoChecada.Entrada, DateTime.Now.AddHours(-8), adminId);
-        chec.AgregarManual(emps[2].Id, TipoChecada.Salida, DateTime.Now.AddHours(-1), adminId);
+        chec.AgregarManual(emps[2].Id, TipoChecada.Entrada, DateTime.Now.AddHours(-8), adminId, null);
+        chec.AgregarManual(emps[2].Id, TipoChecada.Salida, DateTime.Now.AddHours(-1), adminId, null);
     }
 
     private static void SeedNegocioDemo()

@@ -41,10 +41,10 @@ internal static class SmokeTest
 
             var srepo = new SocioRepository(db);
             var sid = srepo.Add(new Socio { Nombre = "ANA", ApellidoPaterno = "LOPEZ", Telefono = "4641112233", CreatedBy = admin.Id },
-                new[] { new Credencial { Tipo = TipoCredencial.Tarjeta, Dato = "CARD-001", Etiqueta = "Tarjeta" } });
+                new[] { new Credencial { Tipo = TipoCredencial.Rfid, Dato = "CARD-001", Etiqueta = "Tarjeta" } });
             Check($"[5] Alta socio + credencial => id={sid}");
 
-            var buscado = srepo.BuscarPorCredencial(TipoCredencial.Tarjeta, "CARD-001");
+            var buscado = srepo.BuscarPorCredencial(TipoCredencial.Rfid, "CARD-001");
             Check($"[6] Buscar por credencial (escaneo) => {(buscado?.Id == sid ? "OK" : "FALLO")}");
 
             var mrepo = new MembresiaRepository(db);
@@ -59,15 +59,15 @@ internal static class SmokeTest
             mrepo.CrearConFechas(sid2, plan.Id, DateTime.Today.AddDays(-40), DateTime.Today.AddDays(-5),
                 EstadoMembresia.Activa, admin.Id);
             var ev2 = mrepo.Evaluar(sid2);
-            Check($"[8] Evaluar vencido => {ev2.Resultado} ('{ev2.Mensaje}') {(ev2.Resultado == ResultadoAcceso.Vencido ? "OK" : "FALLO")}");
+            Check($"[8] Evaluar vencido => {ev2.Resultado} ('{ev2.Mensaje}') {(ev2.Resultado == ResultadoAcceso.Vencida ? "OK" : "FALLO")}");
 
             // The id 999999 is expected to have no member record in a new database.
             var ev3 = mrepo.Evaluar(999999);
             Check($"[9] Evaluar desconocido => {ev3.Resultado} {(ev3.Resultado == ResultadoAcceso.Desconocido ? "OK" : "FALLO")}");
 
             var arepo = new AccesoRepository(db);
-            arepo.Registrar(sid, TipoCredencial.Tarjeta, ev.Resultado, "");
-            arepo.Registrar(sid2, TipoCredencial.Tarjeta, ev2.Resultado, "");
+            arepo.Registrar(sid, TipoCredencial.Rfid, ev.Resultado, "");
+            arepo.Registrar(sid2, TipoCredencial.Rfid, ev2.Resultado, "");
             // An unknown scan is logged with no member and no credential type.
             arepo.Registrar(null, null, ev3.Resultado, "desconocido");
             var perm = arepo.PermitidosHoy();
@@ -98,9 +98,9 @@ internal static class SmokeTest
             Check($"[14] Respaldo automático => {(File.Exists(bak) ? "OK" : "FALLO")}");
 
             // Cajero: alta y login.
-            ures.Add("RECEPCION", "1234", RolUsuario.Recepcion);
+            ures.Add("RECEPCION", "1234", RolUsuario.Trabajador);
             var rec = ures.Login("RECEPCION", "1234");
-            Check($"[15] Alta+login recepcionista => {(rec?.Rol == RolUsuario.Recepcion ? "OK rol=" + rec.Rol : "FALLO")}");
+            Check($"[15] Alta+login recepcionista => {(rec?.Rol == RolUsuario.Trabajador ? "OK rol=" + rec.Rol : "FALLO")}");
             // The lookup is expected to ignore case, because the user was created as "RECEPCION".
             Check($"[16] ExisteNombre(recepcion) => {(ures.ExisteNombre("recepcion") ? "detectado OK" : "FALLO")}");
 
@@ -243,7 +243,7 @@ internal static class SmokeTest
                     Nombre = "Natación demo",
                     DiasVigencia = 30,
                     Precio = 300,
-                    Acceso = TipoAcceso.Libre,
+                    Acceso = TipoAcceso.Horario,
                     Dias = mascara,
                     HoraInicio = "00:00",
                     HoraFin = "23:59"
@@ -251,7 +251,7 @@ internal static class SmokeTest
                 var sidH = srepo.Add(new Socio { Nombre = "NADADOR", CreatedBy = admin.Id });
                 mrepo.CrearConFechas(sidH, planHorario, DateTime.Today.AddDays(-1), DateTime.Today.AddDays(20), EstadoMembresia.Activa, admin.Id);
                 var evH = mrepo.Evaluar(sidH);
-                Check($"[28] Horario por días => {(evH.Resultado == ResultadoAcceso.FueraHorario ? "OK (rechaza fuera de día)" : "FALLO: " + evH.Resultado)}");
+                Check($"[28] Horario por días => {(evH.Resultado == ResultadoAcceso.FueraDeHorario ? "OK (rechaza fuera de día)" : "FALLO: " + evH.Resultado)}");
             }
             catch (Exception ex)
             {
@@ -289,10 +289,10 @@ internal static class SmokeTest
                 static Dordevex.Data.WedgeDetector.Tecla[] Humano(string dato) =>
                     dato.Select((c, i) => new Dordevex.Data.WedgeDetector.Tecla(c, i == 0 ? 0 : 150)).ToArray();
                 var (ok1, dato1) = Dordevex.Data.WedgeDetector.Analizar(Burst("a1b2c3d4"));
-                var lento = Dordevex.Data.WedgeDetector.Analizar(Humano("a1b2c3d4")).EsScan;
+                var lento = Dordevex.Data.WedgeDetector.Analizar(Humano("a1b2c3d4")).esEscaneo;
                 // Two fast keystrokes are still rejected, so a burst needs a minimum length as
                 // well as speed.
-                var corto = Dordevex.Data.WedgeDetector.Analizar([new Dordevex.Data.WedgeDetector.Tecla('a', 0), new Dordevex.Data.WedgeDetector.Tecla('b', 5)]).EsScan;
+                var corto = Dordevex.Data.WedgeDetector.Analizar([new Dordevex.Data.WedgeDetector.Tecla('a', 0), new Dordevex.Data.WedgeDetector.Tecla('b', 5)]).esEscaneo;
                 // The scanned data is expected upper-cased, so "a1b2c3d4" must come back as
                 // "A1B2C3D4".
                 var wedgeOk = ok1 && dato1 == "A1B2C3D4" && !lento && !corto;
@@ -444,10 +444,10 @@ internal static class SmokeTest
                 var accesosAntes = new AccesoRepository(db).PermitidosHoy();
                 var checada = new ChecadaRepository(db);
                 // The first punch becomes an entry and the second an exit, so the type alternates
-                // per employee. Both use the same device event id, and the second is still stored
-                // as an exit rather than ignored as a repeat.
-                var entrada = checada.Registrar(empId, OrigenChecada.Lector, deviceEventId: 16);
-                var salida = new ChecadaRepository(db).Registrar(empId, OrigenChecada.Lector, deviceEventId: 16);
+                // per employee. The two punches are immediate, so the bounce is off and the second
+                // is stored as an exit rather than ignored as a repeat.
+                var entrada = checada.Registrar(empId, OrigenChecada.Escaneo, reboteSegundos: 0);
+                var salida = new ChecadaRepository(db).Registrar(empId, OrigenChecada.Escaneo, reboteSegundos: 0);
                 // Employee punches must not change the member pass count that the daily cash
                 // report uses.
                 var accesosDespues = new AccesoRepository(db).PermitidosHoy();
@@ -470,7 +470,7 @@ internal static class SmokeTest
                 var planMes = new Plan
                 {
                     Nombre = "Mensualidad calendario demo",
-                    Vigencia = TipoVigencia.PorMeses,
+                    Vigencia = TipoVigencia.Meses,
                     MesesVigencia = 1,
                     Precio = 500
                 };
@@ -485,7 +485,7 @@ internal static class SmokeTest
                 // A month plan ends on the same calendar day next month, using AddMonths, not a
                 // fixed number of days.
                 var mesExacto = mVig.FechaFin.Date == hoy.AddMonths(1);
-                var guardaMeses = planMesD.Vigencia == TipoVigencia.PorMeses && planMesD.MesesVigencia == 1;
+                var guardaMeses = planMesD.Vigencia == TipoVigencia.Meses && planMesD.MesesVigencia == 1;
                 // A start on 31 January is clamped to 28 February in a non-leap year, the way
                 // AddMonths clamps to the last day of a shorter month.
                 var finMesCorto = planMesD.CalcularFin(new DateTime(2026, 1, 31)) == new DateTime(2026, 2, 28);
@@ -521,8 +521,8 @@ internal static class SmokeTest
                 // Visita duplicada: el recepcionista la retira.
                 var accRepo = new AccesoRepository(db);
                 var sidFan = srepo.Add(new Socio { Nombre = "VISITA", CreatedBy = admin.Id });
-                accRepo.Registrar(sidFan, TipoCredencial.Tarjeta, ResultadoAcceso.Permitido, "");
-                var accId = accRepo.Registrar(sidFan, TipoCredencial.Tarjeta, ResultadoAcceso.Permitido, "");
+                accRepo.Registrar(sidFan, TipoCredencial.Rfid, ResultadoAcceso.Permitido, "");
+                var accId = accRepo.Registrar(sidFan, TipoCredencial.Rfid, ResultadoAcceso.Permitido, "");
                 var antes = accRepo.Corregibles(DateTime.Today, DateTime.Today).Count;
                 // Removing one duplicate visit must shrink the list of correctable entries by
                 // exactly one.
@@ -544,7 +544,7 @@ internal static class SmokeTest
                 var insId = prepoIns.Add(new Plan
                 {
                     Nombre = "Inscripción",
-                    Vigencia = TipoVigencia.SinVencimiento,
+                    Vigencia = TipoVigencia.Cargo,
                     Precio = 200
                 });
                 var insD = prepoIns.GetById(insId)!;
