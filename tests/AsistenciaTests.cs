@@ -11,7 +11,7 @@ public class AsistenciaTests
         using var b = new BaseTemporal();
         var repo = new ChecadaRepository(b.Db);
         var emp = NuevoEmpleado(b);
-        var t0 = DateTime.Now.AddHours(-3);
+        var t0 = DateTime.Today.AddDays(-1).AddHours(9);
         var r1 = repo.Registrar(emp, ahoraOpt: t0);
         Assert.Equal(TipoChecada.Entrada, r1.Tipo);
         Assert.Equal("Raúl Soto", r1.Empleado!.NombreCompleto);
