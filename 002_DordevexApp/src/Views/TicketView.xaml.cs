@@ -20,8 +20,9 @@ public partial class TicketView : UserControl
         ChkImprimir.IsChecked = tp.Activo;
         ChkCajon.IsChecked = tp.CajonActivo;
         ChkMarca.IsChecked = tp.MarcaValsarix;
-        CmbImpresora.ItemsSource = new[] { Predeterminada }.Concat(Impresoras()).ToList();
-        CmbImpresora.SelectedItem = Impresoras().FirstOrDefault(p => p.Equals(tp.ImpresoraConfigurada, StringComparison.OrdinalIgnoreCase))
+        var impresoras = Impresoras();
+        CmbImpresora.ItemsSource = new[] { Predeterminada }.Concat(impresoras).ToList();
+        CmbImpresora.SelectedItem = impresoras.FirstOrDefault(p => p.Equals(tp.ImpresoraConfigurada, StringComparison.OrdinalIgnoreCase))
                                     ?? Predeterminada;
         CmbAncho.SelectedIndex = cfg.Get("ticket.ancho_mm") == "80" ? 1 : 0;
         TxtLeyenda.Text = cfg.Get("ticket.leyenda") ?? TicketPrinter.LeyendaDefault;
