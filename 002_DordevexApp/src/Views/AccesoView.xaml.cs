@@ -9,18 +9,20 @@ namespace Dordevex.App.Views;
 /// Pantalla de espera en la puerta: cada tarjeta o código del lector se busca, se evalúa, se
 /// registra en la bitácora, se muestra, se avisa a la pantalla del socio y se responde al lector
 /// con el LED verde o rojo. Con la prueba vencida queda en PAUSADO y no deja pasar a nadie.
+/// Con el módulo de horarios, el gafete de un empleado registra su checada.
 /// </summary>
 public partial class AccesoView : UserControl
 {
+    private const string Espera = "Acerca la tarjeta o el código QR al lector.";
     private readonly DispatcherTimer _reset = new() { Interval = TimeSpan.FromSeconds(6) };
 
     public AccesoView()
     {
         InitializeComponent();
-        _reset.Tick += (_, _) => { _reset.Stop(); Pantalla.Reset(); };
+        _reset.Tick += (_, _) => { _reset.Stop(); Pantalla.Reset(); EstadoText.Text = Espera; };
         EstadoText.Text = Pausado
             ? "PAUSADO · El periodo de prueba terminó: no se permite ningún acceso hasta activar la licencia."
-            : "Acerca la tarjeta o el código QR al lector.";
+            : Espera;
         if (Pausado) EstadoText.Foreground = (System.Windows.Media.Brush)Application.Current.Resources["Danger"];
         if (App.Db != null && new ConfigRepository(App.Db).Get("demo.simulador") == "1")
             BtnSimular.Visibility = Visibility.Visible;
@@ -39,6 +41,12 @@ public partial class AccesoView : UserControl
 
         var socios = new SocioRepository(App.Db);
         var socio = socios.BuscarPorTarjetaOCodigo(uid);
+        if (socio is null && Modulos.HorariosActivo(App.Db)
+            && new EmpleadoCredencialRepository(App.Db).BuscarPorTarjetaOCodigo(uid) is { } empleado)
+        {
+            Checar(empleado);
+            return;
+        }
         EvalAcceso ev;
         if (socio is null)
         {
@@ -57,6 +65,19 @@ public partial class AccesoView : UserControl
         _reset.Start();
         AccesoBus.Publicar(ev);
         LectorSerial.Responder(ev.Permitido ? "OK" : "NO");
+    }
+
+    /// <summary>La checada del empleado, como en el checador: no va a la bitácora de accesos ni a la pantalla del socio.</summary>
+    private void Checar(Empleado empleado)
+    {
+        var r = new ChecadaRepository(App.Db).Registrar(empleado.Id, OrigenChecada.Escaneo,
+            reboteSegundos: Modulos.ReboteSegundos(App.Db), maxTurnoHoras: Modulos.MaxTurnoHoras(App.Db));
+        var estado = r.Ignorada ? "YA REGISTRADA" : r.Tipo == TipoChecada.Entrada ? "ENTRADA" : "SALIDA";
+        Pantalla.Reset();
+        EstadoText.Text = $"{empleado.NombreCompleto}   ·   {estado}   ·   {r.Hora:HH:mm}";
+        _reset.Stop();
+        _reset.Start();
+        LectorSerial.Responder("OK");
     }
 
     /// <summary>Modo demostración: una tarjeta al azar de un socio, como si la hubiera leído el lector.</summary>
