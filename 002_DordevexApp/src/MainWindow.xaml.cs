@@ -116,9 +116,10 @@ public partial class MainWindow : Window
             var b = new Button
             {
                 Content = s.Titulo, Style = (Style)FindResource("FilaClicable"),
-                Foreground = (System.Windows.Media.Brush)FindResource(s.Titulo == _actual?.Titulo ? "Accent" : "Text"),
                 FontSize = 15, Margin = new Thickness(0, 0, 0, 2),
             };
+            // Por referencia, para que siga al tema cuando Apariencia lo cambia.
+            b.SetResourceReference(ForegroundProperty, s.Titulo == _actual?.Titulo ? "Accent" : "Text");
             b.Click += (_, _) => Abrir(s);
             MenuHost.Children.Add(b);
         }
@@ -150,6 +151,7 @@ public partial class MainWindow : Window
     {
         var pantalla = new PantallaSocioWindow { Title = "Pantalla del socio", Width = 1280, Height = 800, ShowActivated = false };
         pantalla.SetResourceReference(BackgroundProperty, "Bg");
+        pantalla.SetResourceReference(ForegroundProperty, "Text");
         if (SystemParameters.VirtualScreenWidth > SystemParameters.PrimaryScreenWidth)
         {
             pantalla.WindowStartupLocation = WindowStartupLocation.Manual;

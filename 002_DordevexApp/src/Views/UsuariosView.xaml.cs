@@ -84,7 +84,8 @@ public partial class UsuariosView : UserControl
             Msg("✔ Cambios guardados.", true);
         }
         Cargar();
-        _pass.Clear();
+        // Un formulario nuevo: el usuario editado ya no es el que se cargó.
+        Nuevo(this, e);
     }
 
     private void Eliminar(object sender, RoutedEventArgs e)
