@@ -125,5 +125,11 @@ public class CajaTests
         Assert.Equal(4, todos["Café"].Stock);
         Assert.Equal(31m, todos["Barra"].Precio);
         Assert.Equal(2, todos["Barra"].Stock);
+
+        // Bajar al último activo no lo cruza con un inactivo de orden menor.
+        var agua = repo.Add(new Producto { Nombre = "Agua", Precio = 15m, Stock = 5 });
+        repo.SetActivo(todos["Café"].Id, false);
+        repo.Mover(agua, 1);
+        Assert.Equal(new[] { "Barra", "Agua" }, repo.Activos().Select(p => p.Nombre));
     }
 }

@@ -20,6 +20,11 @@ public class PlanesReportesTests
         Assert.True(repo.GetById(inscripcion.Id)!.NoExtiende);
         Assert.Contains(repo.Activos(), p => p.Id == inscripcion.Id);
         Assert.DoesNotContain(repo.ActivosMembresias(), p => p.Id == inscripcion.Id);
+
+        // Bajar al último activo no lo cruza con un inactivo de orden menor.
+        repo.SetActivo(semana.Id, false);
+        repo.Mover(inscripcion.Id, 1);
+        Assert.Equal(new[] { "Mensualidad general", "Inscripción" }, repo.Activos().Select(p => p.Nombre));
     }
 
     [Fact]

@@ -12,6 +12,9 @@ public class SociosTests
         Assert.Equal(id, s!.Id);
         Assert.Equal("Ana Pérez", s.NombreCompleto);
         Assert.True(s.Activo);
+        s.FechaNacimiento = "1990-05-12";
+        repo.Update(s);
+        Assert.Equal("1990-05-12", repo.GetById(id)!.FechaNacimiento);
         Assert.Equal(id, repo.BuscarPorCredencial(TipoCredencial.Rfid, "CARD-001")!.Id);
 
         var codigo = repo.GenerarYAsignarCodigo(id);

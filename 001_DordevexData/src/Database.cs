@@ -61,18 +61,18 @@ public sealed class Database
         // work while a writer is active.
         Exec(cn, "PRAGMA journal_mode=WAL;");
         Exec(cn, "CREATE TABLE IF NOT EXISTS schema_version (version INTEGER NOT NULL);");
-        // Steps run in ascending order and each one records its version right after it runs, so a
-        // failure leaves the database at the last finished step and the next start resumes there.
+        // Steps run in ascending order and each one records its version in the same transaction,
+        // so a failure rolls the unfinished step back whole and the next start resumes there.
         // A new step must be appended here with the next number; reordering would apply ALTER
         // TABLE to tables that do not exist yet.
         int version = GetSchemaVersion(cn);
-        if (version < 1) { ApplyV1(cn); SetSchemaVersion(cn, 1); }
-        if (version < 2) { ApplyV2(cn); SetSchemaVersion(cn, 2); }
-        if (version < 3) { ApplyV3(cn); SetSchemaVersion(cn, 3); }
-        if (version < 4) { ApplyV4(cn); SetSchemaVersion(cn, 4); }
-        if (version < 5) { ApplyV5(cn); SetSchemaVersion(cn, 5); }
-        if (version < 6) { ApplyV6(cn); SetSchemaVersion(cn, 6); }
-        if (version < 7) { ApplyV7(cn); SetSchemaVersion(cn, 7); }
+        if (version < 1) { using var tx = cn.BeginTransaction(); ApplyV1(cn); SetSchemaVersion(cn, 1); tx.Commit(); }
+        if (version < 2) { using var tx = cn.BeginTransaction(); ApplyV2(cn); SetSchemaVersion(cn, 2); tx.Commit(); }
+        if (version < 3) { using var tx = cn.BeginTransaction(); ApplyV3(cn); SetSchemaVersion(cn, 3); tx.Commit(); }
+        if (version < 4) { using var tx = cn.BeginTransaction(); ApplyV4(cn); SetSchemaVersion(cn, 4); tx.Commit(); }
+        if (version < 5) { using var tx = cn.BeginTransaction(); ApplyV5(cn); SetSchemaVersion(cn, 5); tx.Commit(); }
+        if (version < 6) { using var tx = cn.BeginTransaction(); ApplyV6(cn); SetSchemaVersion(cn, 6); tx.Commit(); }
+        if (version < 7) { using var tx = cn.BeginTransaction(); ApplyV7(cn); SetSchemaVersion(cn, 7); tx.Commit(); }
         // Backed up only after the upgrades, so the snapshot holds the current schema; a brand-new
         // file has nothing worth keeping.
         if (existia) Backup();

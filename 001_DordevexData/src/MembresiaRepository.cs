@@ -66,7 +66,7 @@ public sealed class MembresiaRepository
             ? actual.FechaFin.Date
             : DateTime.Today;
         var fin = plan.CalcularFin(inicio);
-        var id = CrearConFechas(socioId, plan.Id, DateTime.Today, fin, EstadoMembresia.Activa, createdBy);
+        var id = CrearConFechas(socioId, plan.Id, inicio, fin, EstadoMembresia.Activa, createdBy);
         return (id, fin);
     }
 

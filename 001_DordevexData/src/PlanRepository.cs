@@ -149,9 +149,9 @@ WHERE id=$id;";
         var todos = Todos();
         var i = todos.FindIndex(p => p.Id == id);
         var j = i + dir;
-        // Does nothing if the id is not found or the neighbour would fall outside the list, for
-        // example moving the first plan up.
-        if (i < 0 || j < 0 || j >= todos.Count) return;
+        // Does nothing if the id is not found or the neighbour would fall outside the list or its
+        // active/inactive group, for example moving the first plan up.
+        if (i < 0 || j < 0 || j >= todos.Count || todos[j].Activo != todos[i].Activo) return;
         using var c = _db.OpenConnection();
         using var tx = c.BeginTransaction();
         // Swaps the two orden values inside one transaction, so both rows change together or

@@ -82,7 +82,8 @@ SELECT last_insert_rowid();";
         var todos = Todos();
         var i = todos.FindIndex(p => p.Id == id);
         var j = i + dir;
-        if (i < 0 || j < 0 || j >= todos.Count) return;
+        // Active and inactive products are kept apart, so the neighbour must be in the same group.
+        if (i < 0 || j < 0 || j >= todos.Count || todos[j].Activo != todos[i].Activo) return;
         using var c = _db.OpenConnection();
         using var tx = c.BeginTransaction();
         // Both rows trade their stored orden values inside one transaction. For example, 3 and 4

@@ -233,11 +233,11 @@ ORDER BY nombre LIMIT 100;";
     {
         using var c = _db.OpenConnection();
         using var cmd = c.CreateCommand();
-        // Update leaves foto_path, fecha_nac, created_by and created_at unchanged; the photo
-        // changes only through SetFoto.
+        // Update leaves foto_path, created_by and created_at unchanged; the photo changes only
+        // through SetFoto.
         cmd.CommandText = @"UPDATE socios SET
   nombre=$n, ap_paterno=$ap, ap_materno=$am, telefono=$tel, telefono2=$tel2,
-  email=$em, direccion=$dir, colonia=$col, notas=$notas, activo=$act
+  email=$em, direccion=$dir, colonia=$col, fecha_nac=$fn, notas=$notas, activo=$act
 WHERE id=$id;";
         cmd.Parameters.AddWithValue("$n",  s.Nombre);
         cmd.Parameters.AddWithValue("$ap", s.ApellidoPaterno);
@@ -247,6 +247,7 @@ WHERE id=$id;";
         cmd.Parameters.AddWithValue("$em", s.Email);
         cmd.Parameters.AddWithValue("$dir", s.Direccion);
         cmd.Parameters.AddWithValue("$col", s.Colonia);
+        cmd.Parameters.AddWithValue("$fn", s.FechaNacimiento);
         cmd.Parameters.AddWithValue("$notas", s.Notas);
         cmd.Parameters.AddWithValue("$act", s.Activo ? 1 : 0);
         cmd.Parameters.AddWithValue("$id", s.Id);
