@@ -225,35 +225,45 @@ internal static class ScreenshotTool
                 AppSession.Current = new UsuarioRepository(App.Db!).Login("admin", "admin");
                 DemoSeed.Asegurar(App.Db!);
                 var socRepoPC = new SocioRepository(App.Db!);
-                var lucia = socRepoPC.Add(new Socio { Nombre = "LUCÍA", ApellidoPaterno = "TORRES", Telefono = "4461112233", CreatedBy = 1 });
-                // First() throws if there are no active plans, so this relies on DemoSeed.Asegurar
-                // having created at least one.
-                var planPC = new PlanRepository(App.Db!).Activos().First();
-                // A 30-day span that started 27 days ago ends 3 days from today, which puts the
-                // membership in the "por cobrar" window.
-                new MembresiaRepository(App.Db!).CrearConFechas(lucia, planPC.Id, DateTime.Today.AddDays(-27), DateTime.Today.AddDays(3), EstadoMembresia.Activa, 1);   // por vencer en 3 días
+                // Seeded only once, so repeated runs against the persistent database show no
+                // duplicate rows.
+                if (socRepoPC.Buscar("LUCÍA TORRES").Count == 0)
+                {
+                    var lucia = socRepoPC.Add(new Socio { Nombre = "LUCÍA", ApellidoPaterno = "TORRES", Telefono = "4461112233", CreatedBy = 1 });
+                    // First() throws if there are no active plans, so this relies on DemoSeed.Asegurar
+                    // having created at least one.
+                    var planPC = new PlanRepository(App.Db!).Activos().First();
+                    // A 30-day span that started 27 days ago ends 3 days from today, which puts the
+                    // membership in the "por cobrar" window.
+                    new MembresiaRepository(App.Db!).CrearConFechas(lucia, planPC.Id, DateTime.Today.AddDays(-27), DateTime.Today.AddDays(3), EstadoMembresia.Activa, 1);   // por vencer en 3 días
+                }
                 Render(new PorCobrarView(), 1040, 560, ruta);
                 return;
             case "correcciones":
                 AppSession.Current = new UsuarioRepository(App.Db!).Login("admin", "admin");
                 var socRepoC = new SocioRepository(App.Db!);
-                var memRepo = new MembresiaRepository(App.Db!);
-                var pagRepo = new PagoRepository(App.Db!);
-                // This also relies on the seed leaving at least one active plan; First() throws
-                // otherwise.
-                var plan = new PlanRepository(App.Db!).Activos().First();
-                long idSoc = socRepoC.Add(new Socio { Nombre = "JUAN", ApellidoPaterno = "PÉREZ", CreatedBy = 1 });
-                // Renovación que SÍ registra su pago:
-                long idMem = memRepo.Renovar(idSoc, plan, 1).Item1;
-                pagRepo.Registrar(idSoc, idMem, plan.Precio, MetodoPago.Efectivo, $"Renovación {plan.Nombre}", 1);
-                // Una visita, para que filtre también por tipo de pago VISITA.
-                pagRepo.Registrar(null, null, 60, MetodoPago.Efectivo, "Visita/servicio: Visita", 1);   // visita
-                var prodAgua = new ProductoRepository(App.Db!).Add(new Producto { Nombre = "Agua", Precio = 20, Stock = 24 });
-                new VentaRepository(App.Db!).Registrar(new[] { new VentaItem { ProductoId = prodAgua, Nombre = "Agua", PrecioUnit = 20, Cantidad = 2 } }, MetodoPago.Efectivo, 1);
-                // dos accesos del socio de la renovación
-                var accRepo = new AccesoRepository(App.Db!);
-                accRepo.Registrar(idSoc, TipoCredencial.Rfid, ResultadoAcceso.Permitido);
-                accRepo.Registrar(idSoc, TipoCredencial.Rfid, ResultadoAcceso.Permitido);
+                // Seeded only once, so repeated runs against the persistent database show no
+                // duplicate rows.
+                if (socRepoC.Buscar("JUAN PÉREZ").Count == 0)
+                {
+                    var memRepo = new MembresiaRepository(App.Db!);
+                    var pagRepo = new PagoRepository(App.Db!);
+                    // This also relies on the seed leaving at least one active plan; First() throws
+                    // otherwise.
+                    var plan = new PlanRepository(App.Db!).Activos().First();
+                    long idSoc = socRepoC.Add(new Socio { Nombre = "JUAN", ApellidoPaterno = "PÉREZ", CreatedBy = 1 });
+                    // Renovación que SÍ registra su pago:
+                    long idMem = memRepo.Renovar(idSoc, plan, 1).Item1;
+                    pagRepo.Registrar(idSoc, idMem, plan.Precio, MetodoPago.Efectivo, $"Renovación {plan.Nombre}", 1);
+                    // Una visita, para que filtre también por tipo de pago VISITA.
+                    pagRepo.Registrar(null, null, 60, MetodoPago.Efectivo, "Visita/servicio: Visita", 1);   // visita
+                    var prodAgua = new ProductoRepository(App.Db!).Add(new Producto { Nombre = "Agua", Precio = 20, Stock = 24 });
+                    new VentaRepository(App.Db!).Registrar(new[] { new VentaItem { ProductoId = prodAgua, Nombre = "Agua", PrecioUnit = 20, Cantidad = 2 } }, MetodoPago.Efectivo, 1);
+                    // dos accesos del socio de la renovación
+                    var accRepo = new AccesoRepository(App.Db!);
+                    accRepo.Registrar(idSoc, TipoCredencial.Rfid, ResultadoAcceso.Permitido);
+                    accRepo.Registrar(idSoc, TipoCredencial.Rfid, ResultadoAcceso.Permitido);
+                }
                 Render(new CorreccionesView(), 1240, 720, ruta);         // más alto: quepa la tabla completa
                 return;
             case "apariencia":

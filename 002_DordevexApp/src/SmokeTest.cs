@@ -17,7 +17,8 @@ internal static class SmokeTest
     public static void Run()
     {
         var log = new StringBuilder();
-        void Check(string s) => log.AppendLine(s);
+        var fallos = 0;
+        void Check(string s) { log.AppendLine(s); if (s.Contains("FALLO")) fallos++; }
         try {
             // Each run gets its own random folder, so runs never share a database and start from
             // the seed.
@@ -595,7 +596,7 @@ internal static class SmokeTest
                 throw;
             }
 
-            Check("RESULTADO: TODO OK");
+            Check(fallos == 0 ? "RESULTADO: TODO OK" : $"RESULTADO: FALLO -> {fallos} paso(s) con FALLO");
         } catch (Exception ex) {
             // Any failure, whether from a rethrown step or a setup step outside the blocks, ends
             // here with the full exception text.

@@ -49,9 +49,10 @@ namespace Dordevex.App.Views
             if (App.Db != null) Construir();
             // The constructor build plus this one can build the tiles twice on first show;
             // Construir clears TilesHost first, so no tile is duplicated.
-            Loaded += (_, _) => { _reloj.Start(); Construir(); };
+            // A confirmation still showing when the view comes back gets its countdown again.
+            Loaded += (_, _) => { _reloj.Start(); Construir(); if (PanelConfirm.Visibility == Visibility.Visible) _reset.Start(); };
             // Stopping _reset here keeps a pending confirmation from calling VolverATiles after
-            // the view has left the screen.
+            // the view has left the screen; Loaded restarts it.
             Unloaded += (_, _) => { _reloj.Stop(); _reset.Stop(); };
         }
 

@@ -101,10 +101,10 @@ namespace Dordevex.App.Views
 
         private void PlanCambio(object sender, SelectionChangedEventArgs e)
         {
-            // Picking a plan overwrites the amount with its price without decimals; the cashier
-            // can still edit it before charging.
+            // Picking a plan overwrites the amount with its price, cents included when it has
+            // them; the cashier can still edit it before charging.
             if (PlanCombo.SelectedItem is Plan p)
-                MontoBox.Text = p.Precio.ToString("0");
+                MontoBox.Text = p.Precio.ToString("0.##");
         }
 
         private void MostrarEstado()

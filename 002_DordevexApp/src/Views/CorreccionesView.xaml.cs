@@ -47,7 +47,7 @@ public partial class CorreccionesView : UserControl
         MarcarRango(b);
         // Hide the last action's message so it does not seem to belong to the new range.
         MsgBox.Visibility = Visibility.Collapsed;
-        Cargar();
+        if (App.Db is not null) Cargar();
     }
 
     private void MarcarRango(Button activo)

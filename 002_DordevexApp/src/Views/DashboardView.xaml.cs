@@ -45,6 +45,7 @@ namespace Dordevex.App.Views
         /// </summary>
         private void Refrescar()
         {
+            if (App.Db == null) return;
             var r = new ReporteRepository(App.Db);
             var c = r.Corte(_desde, _hasta);
 

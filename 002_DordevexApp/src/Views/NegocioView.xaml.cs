@@ -93,9 +93,13 @@ public partial class NegocioView : UserControl
             {
                 var ext = Path.GetExtension(_logoTemp);
                 var dest = Path.Combine(dir, "logo" + ext);
-                // Borra logos previos con otra extensión.
-                LimpiarLogosPrevios(dir);
-                File.Copy(_logoTemp, dest, true);
+                // Borra logos previos con otra extensión; si se eligió el logo ya guardado, no
+                // hay nada que copiar.
+                if (!string.Equals(Path.GetFullPath(_logoTemp), Path.GetFullPath(dest), StringComparison.OrdinalIgnoreCase))
+                {
+                    LimpiarLogosPrevios(dir);
+                    File.Copy(_logoTemp, dest, true);
+                }
                 Negocio.GuardarLogo(App.Db, dest);
                 _logoTemp = null;
             }

@@ -52,7 +52,7 @@ public partial class NuevoSocioView : UserControl
     private void PlanCambio(object sender, SelectionChangedEventArgs e)
     {
         if (PlanCombo.SelectedItem is Plan plan)
-            MontoBox.Text = plan.Precio.ToString("0");
+            MontoBox.Text = plan.Precio.ToString("0.##");
     }
 
     private void ElegirFoto(object sender, RoutedEventArgs e)

@@ -35,7 +35,7 @@ public partial class PorCobrarView : UserControl
         if (App.Db != null) Cargar();
     }
 
-    private void Actualizar(object sender, RoutedEventArgs e) => Cargar();
+    private void Actualizar(object sender, RoutedEventArgs e) { if (App.Db != null) Cargar(); }
 
     private void Cargar()
     {

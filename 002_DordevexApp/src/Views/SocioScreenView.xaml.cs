@@ -22,8 +22,9 @@ namespace Dordevex.App.Views
                         RefrescarMarca();
                         // The branding follows Negocio changes while the view is alive. The
                         // handler is removed on Unloaded so the static event does not keep this
-                        // view referenced.
+                        // view referenced, and added again (with a refresh) on Loaded.
                         Negocio.Cambiado += RefrescarMarca;
+                        Loaded += (_, _) => { Negocio.Cambiado -= RefrescarMarca; Negocio.Cambiado += RefrescarMarca; RefrescarMarca(); };
                         Unloaded += (_, _) => Negocio.Cambiado -= RefrescarMarca;
             }
 
