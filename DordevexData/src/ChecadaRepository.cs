@@ -163,7 +163,7 @@ ORDER BY c.fecha DESC;";
         using var cn = _db.OpenConnection();
         using var cmd = cn.CreateCommand();
         cmd.CommandText = sql;
-        cmd.Parameters.AddWithValue("$e", (long)empleadoId);
+        cmd.Parameters.AddWithValue("$e", empleadoId);
         cmd.Parameters.AddWithValue("$d", desde.Date.ToString("o"));
         // hasta is inclusive: the upper bound is the start of the day after hasta.
         cmd.Parameters.AddWithValue("$h", hasta.Date.AddDays(1).ToString("o"));
@@ -303,7 +303,7 @@ ORDER BY c.fecha DESC;";
 WHERE id = (SELECT id FROM checadas
             WHERE empleado_id = $e AND tipo = 0 AND incompleta = 1 AND fecha <= $f
             ORDER BY fecha DESC, id DESC LIMIT 1);";
-            up.Parameters.AddWithValue("$e", (long)empleadoId);
+            up.Parameters.AddWithValue("$e", empleadoId);
             up.Parameters.AddWithValue("$f", fecha.ToString("o"));
             up.ExecuteNonQuery();
         }
@@ -337,7 +337,7 @@ WHERE id = (SELECT id FROM checadas
 INSERT INTO checadas (empleado_id, tipo, fecha, origen, incompleta, nota, created_by, created_at)
 VALUES ($e, $t, $f, $o, $inc, $nota, $by, $c);
 SELECT last_insert_rowid();";
-        cmd.Parameters.AddWithValue("$e", (long)empleadoId);
+        cmd.Parameters.AddWithValue("$e", empleadoId);
         cmd.Parameters.AddWithValue("$t", (int)tipo);
         cmd.Parameters.AddWithValue("$f", fecha.ToString("o"));
         cmd.Parameters.AddWithValue("$o", (int)origen);
@@ -359,7 +359,7 @@ SELECT last_insert_rowid();";
         Origen = (OrigenChecada)r.GetInt32(r.GetOrdinal("origen")),
         Incompleta = r.GetInt32(r.GetOrdinal("incompleta")) == 1,
         Nota = r.GetString(r.GetOrdinal("nota")),
-        CreatedBy = r.IsDBNull(r.GetOrdinal("created_by")) ? (long?)null : r.GetInt64(r.GetOrdinal("created_by")),
+        CreatedBy = r.IsDBNull(r.GetOrdinal("created_by")) ? null : r.GetInt64(r.GetOrdinal("created_by")),
         CreatedAt = DateTime.Parse(r.GetString(r.GetOrdinal("created_at")), null, System.Globalization.DateTimeStyles.RoundtripKind),
     };
 }

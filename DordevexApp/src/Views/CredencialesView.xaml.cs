@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using Dordevex.Data;
 
 namespace Dordevex.App.Views;
@@ -10,7 +9,7 @@ public partial class CredencialesView : UserControl
     public CredencialesView()
     {
         InitializeComponent();
-        ((Selector)CmbPlantilla).SelectedIndex = 0;
+        CmbPlantilla.SelectedIndex = 0;
         CargarImpresoras();
         if (AppSession.IsAdmin && App.Db is not null)
         {
@@ -26,8 +25,8 @@ public partial class CredencialesView : UserControl
         new ConfigRepository(App.Db).Set("perm.recepcion_credenciales", (ChkPermRecepcion.IsChecked ?? false) ? "1" : "0");
     }
 
-    private bool DobleCara => ((ToggleButton)ChkDoble).IsChecked ?? false;
-    private PlantillaCredencial Plantilla => ((Selector)CmbPlantilla).SelectedIndex == 1
+    private bool DobleCara => ChkDoble.IsChecked ?? false;
+    private PlantillaCredencial Plantilla => CmbPlantilla.SelectedIndex == 1
         ? PlantillaCredencial.BlancoNegro : PlantillaCredencial.Color;
     /// <summary>
     /// The placeholder entry maps to null, which the printing path reads as "use the system default
