@@ -167,7 +167,7 @@ internal static class SmokeTest
             // sobre la BD real. Ruta aislada en la carpeta temp del smoke.
             try
             {
-                var xlsx = System.IO.Path.Combine(dir, "plantilla_smoke.xlsx");
+                var xlsx = Path.Combine(dir, "plantilla_smoke.xlsx");
                 ExcelProductos.GenerarPlantilla(xlsx, "GYM DEMO");
                 var filas = ExcelProductos.LeerFilas(xlsx);
                 var resImp = ImportadorProductos.Importar(new ProductoRepository(db), filas);
@@ -183,7 +183,7 @@ internal static class SmokeTest
             // Excel de socios: el ciclo plantilla → importar sobre la BD real.
             try
             {
-                var xlsx = System.IO.Path.Combine(dir, "socios_smoke.xlsx");
+                var xlsx = Path.Combine(dir, "socios_smoke.xlsx");
                 var planesM = new PlanRepository(db).ActivosMembresias();
                 ExcelSocios.GenerarPlantilla(xlsx, "GYM DEMO", planesM);
                 var filas = ExcelSocios.LeerFilas(xlsx);
@@ -218,7 +218,7 @@ internal static class SmokeTest
             // Respaldo ZIP manual: el archivo y su manifiesto salen genuinos.
             try
             {
-                var zip = System.IO.Path.Combine(dir, "respaldo_smoke.zip");
+                var zip = Path.Combine(dir, "respaldo_smoke.zip");
                 var mf = new RespaldoService(db).Crear(zip);
                 var leido = RespaldoService.LeerManifiesto(zip);
                 // The manifest read back from the zip must match the one returned when it was
@@ -285,15 +285,15 @@ internal static class SmokeTest
                 // Keystrokes 5 ms apart stand in for a scanner burst, and 150 ms gaps stand in for
                 // a person typing. The detector must tell them apart on timing alone for the same
                 // eight characters.
-                static Dordevex.Data.WedgeDetector.Tecla[] Burst(string dato) =>
-                    dato.Select((c, i) => new Dordevex.Data.WedgeDetector.Tecla(c, i == 0 ? 0 : 5)).ToArray();
-                static Dordevex.Data.WedgeDetector.Tecla[] Humano(string dato) =>
-                    dato.Select((c, i) => new Dordevex.Data.WedgeDetector.Tecla(c, i == 0 ? 0 : 150)).ToArray();
-                var (ok1, dato1) = Dordevex.Data.WedgeDetector.Analizar(Burst("a1b2c3d4"));
-                var lento = Dordevex.Data.WedgeDetector.Analizar(Humano("a1b2c3d4")).esEscaneo;
+                static WedgeDetector.Tecla[] Burst(string dato) =>
+                    dato.Select((c, i) => new WedgeDetector.Tecla(c, i == 0 ? 0 : 5)).ToArray();
+                static WedgeDetector.Tecla[] Humano(string dato) =>
+                    dato.Select((c, i) => new WedgeDetector.Tecla(c, i == 0 ? 0 : 150)).ToArray();
+                var (ok1, dato1) = WedgeDetector.Analizar(Burst("a1b2c3d4"));
+                var lento = WedgeDetector.Analizar(Humano("a1b2c3d4")).esEscaneo;
                 // Two fast keystrokes are still rejected, so a burst needs a minimum length as
                 // well as speed.
-                var corto = Dordevex.Data.WedgeDetector.Analizar([new Dordevex.Data.WedgeDetector.Tecla('a', 0), new Dordevex.Data.WedgeDetector.Tecla('b', 5)]).esEscaneo;
+                var corto = WedgeDetector.Analizar([new WedgeDetector.Tecla('a', 0), new WedgeDetector.Tecla('b', 5)]).esEscaneo;
                 // The scanned data is expected upper-cased, so "a1b2c3d4" must come back as
                 // "A1B2C3D4".
                 var wedgeOk = ok1 && dato1 == "A1B2C3D4" && !lento && !corto;

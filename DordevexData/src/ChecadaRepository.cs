@@ -112,7 +112,7 @@ ORDER BY u.fecha ASC;";
         {
             // RoundtripKind keeps the Kind written by the "o" format, so the stored value parses
             // back without shifting.
-            var desde = DateTime.Parse(rd.GetString(4), null, System.Globalization.DateTimeStyles.RoundtripKind);
+            var desde = DateTime.Parse(rd.GetString(4), null, DateTimeStyles.RoundtripKind);
             var nombre = string.Join(' ', new[] { rd.GetString(1), rd.IsDBNull(2) ? "" : rd.GetString(2) }
                 .Where(x => !string.IsNullOrWhiteSpace(x)));
             lista.Add(new EmpleadoDentro
@@ -355,11 +355,11 @@ SELECT last_insert_rowid();";
         Id = r.GetInt64(r.GetOrdinal("id")),
         EmpleadoId = r.GetInt64(r.GetOrdinal("empleado_id")),
         Tipo = (TipoChecada)r.GetInt32(r.GetOrdinal("tipo")),
-        Fecha = DateTime.Parse(r.GetString(r.GetOrdinal("fecha")), null, System.Globalization.DateTimeStyles.RoundtripKind),
+        Fecha = DateTime.Parse(r.GetString(r.GetOrdinal("fecha")), null, DateTimeStyles.RoundtripKind),
         Origen = (OrigenChecada)r.GetInt32(r.GetOrdinal("origen")),
         Incompleta = r.GetInt32(r.GetOrdinal("incompleta")) == 1,
         Nota = r.GetString(r.GetOrdinal("nota")),
         CreatedBy = r.IsDBNull(r.GetOrdinal("created_by")) ? null : r.GetInt64(r.GetOrdinal("created_by")),
-        CreatedAt = DateTime.Parse(r.GetString(r.GetOrdinal("created_at")), null, System.Globalization.DateTimeStyles.RoundtripKind),
+        CreatedAt = DateTime.Parse(r.GetString(r.GetOrdinal("created_at")), null, DateTimeStyles.RoundtripKind),
     };
 }

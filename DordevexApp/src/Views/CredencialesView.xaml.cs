@@ -240,7 +240,7 @@ public partial class CredencialesView : UserControl
             if (!string.IsNullOrEmpty(ticket)
                 && string.Equals(pred, ticket, StringComparison.OrdinalIgnoreCase))
             {
-                System.Windows.MessageBox.Show(
+                MessageBox.Show(
                     $"La impresora predeterminada ({pred}) es la del ticket (térmica): " +
                     $"las credenciales saldrían cortadas.\n\n" +
                     $"Arriba, en “Impresora de credenciales”, elige tu impresora de hojas.",
@@ -248,7 +248,7 @@ public partial class CredencialesView : UserControl
                 return;
             }
 
-            var r = System.Windows.MessageBox.Show(
+            var r = MessageBox.Show(
                 $"No elegiste impresora de credenciales.\n\n" +
                 $"Se usará la predeterminada del sistema: {pred}.\n" +
                 $"Si esa es la térmica del ticket, el QR saldrá cortado.\n\n¿Continuar?",
@@ -317,7 +317,7 @@ public partial class CredencialesView : UserControl
             }
 
             Msg("✔ Chat de " + f.Nombre + " abierto. La imagen ya está copiada: pega con Ctrl+V y envía.", true);
-            System.Windows.MessageBox.Show(
+            MessageBox.Show(
                 "Se abrió el chat de " + f.Nombre + " en WhatsApp y su credencial YA ESTÁ COPIADA.\n\n" +
                 "En la ventana de WhatsApp solo tienes que:\n\n" +
                 "   1.  Pegar con  Ctrl + V\n" +

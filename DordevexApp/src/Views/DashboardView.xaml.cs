@@ -109,7 +109,7 @@ namespace Dordevex.App.Views
             }
         }
 
-        private void DibujarRiesgo(List<Dordevex.Data.SocioRiesgo> socios)
+        private void DibujarRiesgo(List<SocioRiesgo> socios)
         {
             RiesgoHost.Children.Clear();
             if (socios.Count == 0)
@@ -128,7 +128,7 @@ namespace Dordevex.App.Views
                 var item = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
                 var etiqueta = new TextBlock
                 {
-                    Text = cuando, FontFamily = (FontFamily)System.Windows.Application.Current.Resources["Mono"],
+                    Text = cuando, FontFamily = (FontFamily)Application.Current.Resources["Mono"],
                     FontSize = 13, Foreground = Recurso("Warn")
                 };
                 // The label must be docked right before the name is added. The name, as the last
@@ -140,7 +140,7 @@ namespace Dordevex.App.Views
             }
         }
 
-        private void DibujarVendidos(List<Dordevex.Data.ProductoVendido> productos)
+        private void DibujarVendidos(List<ProductoVendido> productos)
         {
             VendidosHost.Children.Clear();
             if (productos.Count == 0)
@@ -157,7 +157,7 @@ namespace Dordevex.App.Views
                 var fila = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
                 var cifras = new TextBlock
                 {
-                    Text = $"{p.Cantidad} u  ·  {p.Importe:C0}", FontFamily = (FontFamily)System.Windows.Application.Current.Resources["Mono"],
+                    Text = $"{p.Cantidad} u  ·  {p.Importe:C0}", FontFamily = (FontFamily)Application.Current.Resources["Mono"],
                     FontSize = 13, Foreground = Recurso("Accent")
                 };
                 // Same docking order as the risk list: the figures stay whole and the product name
@@ -258,6 +258,6 @@ namespace Dordevex.App.Views
         private void Msg(string texto, bool ok)
         { GastoMsg.Text = texto; GastoMsg.Foreground = Recurso(ok ? "Ok" : "Danger"); }
 
-        private static Brush Recurso(string clave) => (Brush)System.Windows.Application.Current.Resources[clave];
+        private static Brush Recurso(string clave) => (Brush)Application.Current.Resources[clave];
     }
 }

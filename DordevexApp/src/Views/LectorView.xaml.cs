@@ -24,7 +24,7 @@ namespace Dordevex.App.Views
             // (relacionar una tarjeta con un socio) no se entrega solo por abrir esta pantalla.
             if (AppSession.IsAdmin)
             {
-                ChkPermRecepcion.Visibility = System.Windows.Visibility.Visible;
+                ChkPermRecepcion.Visibility = Visibility.Visible;
                 ChkPermRecepcion.IsChecked = config.Get("perm.recepcion_lector") == "1";
             }
 
@@ -151,19 +151,19 @@ namespace Dordevex.App.Views
             var socio = new SocioRepository(App.Db).BuscarPorTarjetaOCodigo(uid);
             if (socio == null)
             {
-                SocioText.Foreground = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources["Warn"];
+                SocioText.Foreground = (System.Windows.Media.Brush)Application.Current.Resources["Warn"];
                 SocioText.Text = "Tarjeta NO registrada — asígnala a un socio al darlo de alta.";
             }
             else
             {
-                SocioText.Foreground = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources["Ok"];
+                SocioText.Foreground = (System.Windows.Media.Brush)Application.Current.Resources["Ok"];
                 SocioText.Text = "Socio: " + socio.NombreCompleto;
             }
         }
 
         private void Msg(string text, bool ok)
         {
-            MsgText.Foreground = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources[ok ? "Ok" : "Danger"];
+            MsgText.Foreground = (System.Windows.Media.Brush)Application.Current.Resources[ok ? "Ok" : "Danger"];
             MsgText.Text = text;
         }
     }

@@ -317,9 +317,9 @@ public partial class PlanesView : UserControl
     {
         // Only a plan loaded from the list can be deactivated.
         if (_editandoId == 0) return;
-        if (System.Windows.MessageBox.Show(
+        if (MessageBox.Show(
                 $"¿Desactivar el plan \"{TxtNombre.Text}\"? Dejará de aparecer al cobrar (no se borra el historial).",
-                "Confirmar", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning) != System.Windows.MessageBoxResult.Yes) return;
+                "Confirmar", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
         _repo.SetActivo(_editandoId, false);
         Recargar();
         Nuevo_Click(this, e);
@@ -333,16 +333,16 @@ public partial class PlanesView : UserControl
         // name stays available to the cash cut and reports.
         if (_repo.TieneHistorial(_editandoId))
         {
-            System.Windows.MessageBox.Show(
+            MessageBox.Show(
                 $"No se puede eliminar \"{nombre}\" porque ya hay socios con membresías de este plan " +
                 "(se perdería su nombre en el corte de caja y los reportes).\n\n" +
                 "Usa \"Desactivar\" para ocultarlo al cobrar sin perder el historial.",
-                "Eliminar plan", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+                "Eliminar plan", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
-        if (System.Windows.MessageBox.Show(
+        if (MessageBox.Show(
                 $"¿Eliminar el plan \"{nombre}\"? Ningún socio lo ha usado, así que se borra por completo.\n\nEsto NO se puede deshacer.",
-                "Eliminar plan", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Warning) != System.Windows.MessageBoxResult.Yes) return;
+                "Eliminar plan", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
         // This is reached only when there is no history and the user has confirmed.
         _repo.Delete(_editandoId);
         Recargar();

@@ -11,7 +11,7 @@ public partial class PorCobrarView : UserControl
     /// <summary>
     /// Se dispara con el Id del socio cuya fila pidió cobrar.
     /// </summary>
-    public event System.EventHandler<long>? Cobrar;
+    public event EventHandler<long>? Cobrar;
 
     /// <summary>
     /// One row of the list, with the text and colours already prepared so the template only binds.

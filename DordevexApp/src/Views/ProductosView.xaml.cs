@@ -144,7 +144,7 @@ namespace Dordevex.App.Views
                           // longer exists in the list and the row has to be found again by Id.
                           Recargar();
                           // Volver a seleccionar la misma fila en su nueva posición
-                          if (Lista.ItemsSource is System.Collections.Generic.IEnumerable<Fila> rows)
+                          if (Lista.ItemsSource is IEnumerable<Fila> rows)
                                       Lista.SelectedItem = rows.FirstOrDefault(x => x.Id == id);
           }
 
@@ -152,7 +152,7 @@ namespace Dordevex.App.Views
           {
                           // Returns without asking when no existing product is loaded in the form.
                           if (_editandoId == 0) return;
-                          if (System.Windows.MessageBox.Show(
+                          if (MessageBox.Show(
                                               $"¿Desactivar \"{TxtNombre.Text}\"? Dejará de aparecer en Venta (no se borra el historial).",
                                               "Confirmar", MessageBoxButton.YesNo, MessageBoxImage.Warning)
                                       != MessageBoxResult.Yes) return;
@@ -171,21 +171,21 @@ namespace Dordevex.App.Views
                           {
                                               Title = "Guardar plantilla de productos",
                                               Filter = "Excel (*.xlsx)|*.xlsx",
-                                              FileName = $"Productos - {string.Join("_", Negocio.Nombre.Split(System.IO.Path.GetInvalidFileNameChars()))}.xlsx"
+                                              FileName = $"Productos - {string.Join("_", Negocio.Nombre.Split(Path.GetInvalidFileNameChars()))}.xlsx"
                           };
                           if (dlg.ShowDialog() != true) return;
                           try
                           {
                                               ExcelProductos.GenerarPlantilla(dlg.FileName, Negocio.Nombre);
                           }
-                          catch (System.Exception ex)
+                          catch (Exception ex)
                           {
-                                              System.Windows.MessageBox.Show("No se pudo guardar la plantilla:\n" + ex.Message, "Descargar plantilla",
+                                              MessageBox.Show("No se pudo guardar la plantilla:\n" + ex.Message, "Descargar plantilla",
                                                                   MessageBoxButton.OK, MessageBoxImage.Error);
                                               return;
                           }
 
-                        if (System.Windows.MessageBox.Show(
+                        if (MessageBox.Show(
                                             "Plantilla guardada. Llénala con tus productos y regrésala con \"Importar Excel…\".\n\n¿Abrirla ahora?",
                                             "Descargar plantilla", MessageBoxButton.YesNo, MessageBoxImage.Information) == MessageBoxResult.Yes)
                         {
@@ -206,10 +206,10 @@ namespace Dordevex.App.Views
                           };
                           if (dlg.ShowDialog() != true) return;
 
-                          System.Collections.Generic.List<FilaProductoExcel> filas;
+                          List<FilaProductoExcel> filas;
                           try { filas = ExcelProductos.LeerFilas(dlg.FileName); }
-                          catch (System.Exception ex) {
-                                              System.Windows.MessageBox.Show("No se pudo leer el archivo:\n" + ex.Message, "Importar productos",
+                          catch (Exception ex) {
+                                              MessageBox.Show("No se pudo leer el archivo:\n" + ex.Message, "Importar productos",
                                                                   MessageBoxButton.OK, MessageBoxImage.Error);
                                               return;
                           }
@@ -232,7 +232,7 @@ namespace Dordevex.App.Views
                                               foreach (var err in r.Errores.Take(15)) msg.AppendLine("• " + err);
                                               if (r.Errores.Count > 15) msg.AppendLine($"… y {r.Errores.Count - 15} más.");
                           }
-                          System.Windows.MessageBox.Show(msg.ToString().TrimEnd(), "Importar productos",
+                          MessageBox.Show(msg.ToString().TrimEnd(), "Importar productos",
                                               MessageBoxButton.OK, r.Errores.Count > 0 ? MessageBoxImage.Warning : MessageBoxImage.Information);
           }
 
@@ -240,7 +240,7 @@ namespace Dordevex.App.Views
           {
                           // Takes the "Danger" brush from the application resources, so that key
                           // must exist or the cast fails.
-                          TxtMsg.Foreground = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources["Danger"];
+                          TxtMsg.Foreground = (System.Windows.Media.Brush)Application.Current.Resources["Danger"];
                           TxtMsg.Text = msg;
                           TxtMsg.Visibility = Visibility.Visible;
           }

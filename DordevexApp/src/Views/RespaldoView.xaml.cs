@@ -33,7 +33,7 @@ namespace Dordevex.App.Views
                           {
                                               Title = "Guardar respaldo en USB",
                                               Filter = "Respaldo de Entrea (*.zip)|*.zip",
-                                              FileName = $"Entrea - {nombre} - {System.DateTime.Now:yyyy-MM-dd}.zip"
+                                              FileName = $"Entrea - {nombre} - {DateTime.Now:yyyy-MM-dd}.zip"
                           };
                           if (dlg.ShowDialog() != true) return;
 
@@ -42,7 +42,7 @@ namespace Dordevex.App.Views
                                               var m = new RespaldoService(App.Db).Crear(dlg.FileName);
                                               Msg($"✔ Respaldo guardado: {m.Socios} socio(s) y {m.Fotos} foto(s).\n{dlg.FileName}", ok: true);
                           }
-                          catch (System.Exception ex)
+                          catch (Exception ex)
                           {
                                               Msg("No se pudo crear el respaldo:\n" + ex.Message, ok: false);
                           }
@@ -62,14 +62,14 @@ namespace Dordevex.App.Views
                         var manifiesto = RespaldoService.LeerManifiesto(dlg.FileName);
                         if (manifiesto is null)
                         {
-                                            System.Windows.MessageBox.Show("Ese archivo no es un respaldo de Entrea válido.", "Restaurar",
+                                            MessageBox.Show("Ese archivo no es un respaldo de Entrea válido.", "Restaurar",
                                                                 MessageBoxButton.OK, MessageBoxImage.Error);
                                             return;
                         }
 
                         // The dialog shows the backup's date and counts so staff can check they
                         // picked the right file before everything is replaced.
-                        var r = System.Windows.MessageBox.Show(
+                        var r = MessageBox.Show(
                                             $"Vas a restaurar el respaldo del {manifiesto.Fecha:dd/MM/yyyy HH:mm}\n" +
                                             $"({manifiesto.Socios} socios, {manifiesto.Fotos} fotos).\n\n" +
                                             "Esto REEMPLAZA toda la información actual. Se guardará una copia de lo que hay ahora antes de reemplazar.\n\n¿Continuar?",
@@ -79,25 +79,25 @@ namespace Dordevex.App.Views
                         // On failure the method returns before shutting down, so the app keeps
                         // running with its current data.
                         try { new RespaldoService(App.Db).Restaurar(dlg.FileName); }
-                        catch (System.Exception ex)
+                        catch (Exception ex)
                         {
-                                            System.Windows.MessageBox.Show("No se pudo restaurar:\n" + ex.Message, "Restaurar",
+                                            MessageBox.Show("No se pudo restaurar:\n" + ex.Message, "Restaurar",
                                                                 MessageBoxButton.OK, MessageBoxImage.Error);
                                             return;
                         }
 
-                        System.Windows.MessageBox.Show("Restauración lista. Entrea se cerrará ahora; vuelve a abrirlo para trabajar con la información restaurada.",
+                        MessageBox.Show("Restauración lista. Entrea se cerrará ahora; vuelve a abrirlo para trabajar con la información restaurada.",
                                             "Restaurar", MessageBoxButton.OK, MessageBoxImage.Information);
                         // The application closes after a restore so that nothing goes on using the
                         // data that was loaded before the restore.
-                        System.Windows.Application.Current.Shutdown();
+                        Application.Current.Shutdown();
           }
 
           private void Msg(string text, bool ok)
           {
                           // The "Ok" and "Danger" brush keys must both exist in the application
                           // resources.
-                          MsgText.Foreground = (System.Windows.Media.Brush)System.Windows.Application.Current.Resources[ok ? "Ok" : "Danger"];
+                          MsgText.Foreground = (System.Windows.Media.Brush)Application.Current.Resources[ok ? "Ok" : "Danger"];
                           MsgText.Text = text;
                           MsgText.Visibility = Visibility.Visible;
           }
