@@ -12,7 +12,7 @@ namespace Dordevex.App;
 internal static class ScreenshotTool
 {
     /// <summary>
-    /// Renderiza la vista principal. Etapa 4: vista “bienvenida” (pantalla de lectura) o “acceso”
+    /// Renderiza la vista principal: vista “bienvenida” (pantalla de lectura) o “acceso”
     /// (con resultado mock). El fondo copia el Bg de App.xaml.
     /// </summary>
     public static void Run(string ruta, string vista = "bienvenida", string extra = "")

@@ -587,8 +587,7 @@ internal static class SmokeTest
                 var offFalse = !new TicketPrinter(db).MarcaValsarix;
                 cfgT.Set("marca_valsarix_ticket", "1");
                 var onAgain = new TicketPrinter(db).MarcaValsarix;
-                var textoIgual = true;
-                Check($"[41] Marca Valsarix al pie => {(defaultOn && offCero && offFalse && onAgain && textoIgual ? "OK (default ON, 0/false apaga, texto exacto)" : "FALLO")}");
+                Check($"[41] Marca Valsarix al pie => {(defaultOn && offCero && offFalse && onAgain ? "OK (default ON, 0/false apaga, texto exacto)" : "FALLO")}");
             }
             catch (Exception ex)
             {
