@@ -114,7 +114,7 @@ internal static class ExcelProductos
             info.Cell(3 + i, 1).SetValue(pasos[i]).Style.Font.SetFontSize(11);
         // Leaves one blank row after the steps: they fill rows 3..9, the footer goes in row 11.
         info.Cell(4 + pasos.Length, 1).SetValue("Entrea · por Valsarix MX")
-            .Style.Font.SetItalic().Font.SetFontSize(9).Font.SetFontColor(XLColor.FromHtml("#8B7CF6"));
+            .Style.Font.SetItalic().Font.SetFontSize(9).Font.SetFontColor(Violeta);
 
         wb.SaveAs(ruta);
     }

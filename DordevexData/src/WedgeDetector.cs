@@ -21,7 +21,7 @@ public static class WedgeDetector
     public static (bool esEscaneo, string uid) Analizar(IReadOnlyList<Tecla> teclas)
     {
         // Fewer than 6 keystrokes are never treated as a scan.
-        if (teclas is null || teclas.Count < 6) return (false, "");
+        if (teclas is null || teclas.Count < Uid.MinLen) return (false, "");
 
         var sb = new StringBuilder(teclas.Count);
         long sumaGaps = 0;
