@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Controls;
 
 namespace Dordevex.App;
 
@@ -7,13 +8,12 @@ namespace Dordevex.App;
 // se ve en claro.
 internal sealed class RevealBox
 {
-    private readonly System.Windows.Controls.PasswordBox _pass;
-    private readonly System.Windows.Controls.TextBox _text;
-    private readonly System.Windows.Controls.Button _btn;
+    private readonly PasswordBox _pass;
+    private readonly TextBox _text;
+    private readonly Button _btn;
     private bool _visible;
 
-    public RevealBox(System.Windows.Controls.PasswordBox pass, System.Windows.Controls.TextBox text,
-        System.Windows.Controls.Button btn)
+    public RevealBox(PasswordBox pass, TextBox text, Button btn)
     {
         _pass = pass;
         _text = text;
