@@ -34,7 +34,7 @@ public partial class VentaView : UserControl
         var prods = new ProductoRepository(App.Db!).Activos();
         ProductosPanel.ItemsSource = prods.Select(p => new ProductoFila
         {
-            P = p,
+            Producto = p,
             StockBrush = p.Stock > 0 ? muted : warn,
         }).ToList();
         VacioPanel.Visibility = prods.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -45,9 +45,9 @@ public partial class VentaView : UserControl
         if ((sender as FrameworkElement)?.DataContext is not ProductoFila f) return;
         // Tapping a product already in the cart only raises its quantity, so each product appears
         // on one line.
-        var existente = _carrito.FirstOrDefault(i => i.ProductoId == f.P.Id);
+        var existente = _carrito.FirstOrDefault(i => i.ProductoId == f.Producto.Id);
         if (existente == null)
-            _carrito.Add(new VentaItem { ProductoId = f.P.Id, Nombre = f.P.Nombre, PrecioUnit = f.P.Precio, Cantidad = 1 });
+            _carrito.Add(new VentaItem { ProductoId = f.Producto.Id, Nombre = f.Producto.Nombre, PrecioUnit = f.Producto.Precio, Cantidad = 1 });
         else
             existente.Cantidad++;
         // A new tap hides the previous sale or error message.
@@ -158,11 +158,11 @@ public partial class VentaView : UserControl
     /// <summary>Fila de la grid de productos (ViewModel mínimo para binding).</summary>
     public sealed class ProductoFila
     {
-        public Producto P { get; init; } = null!;
+        public Producto Producto { get; init; } = null!;
 
-        public string Nombre => P.Nombre;
-        public string PrecioTexto => P.Precio.ToString("C0");
-        public string StockTexto => P.Stock > 0 ? $"quedan {P.Stock}" : "sin existencias";
+        public string Nombre => Producto.Nombre;
+        public string PrecioTexto => Producto.Precio.ToString("C0");
+        public string StockTexto => Producto.Stock > 0 ? $"quedan {Producto.Stock}" : "sin existencias";
         public System.Windows.Media.Brush StockBrush { get; init; } = System.Windows.Media.Brushes.Gray;
     }
 
